@@ -1,4 +1,4 @@
-using System.Security.Cryptography; using Wagenheimer.MsxGraphics.Disks; using Wagenheimer.MsxGraphics.Formats;
+using System.Security.Cryptography; using Garmetix.MsxGraphics.Disks; using Garmetix.MsxGraphics.Formats;
 namespace KingsValley1.Extraction.Disks; public sealed class ExpandedDisk { public const string Sha1="906f91a8e86dfaf2d2321c27b5b5565b4a67c090"; public const int Size=737280; public IReadOnlyDictionary<string,byte[]> Files { get; } public ExpandedStage[] Stages { get; } public byte[] Program { get; }
  /// <summary>
  /// The second bank is numbered from first.Length + 1, so stage numbers run on from 1 to 60.

@@ -228,8 +228,8 @@ public sealed class PlayerLifeCycle
                 if (--MusicRemaining == 0)
                 {
                     State = Reserves == 0
-                        ? PlayerLifeState.GameOverHold
-                        : PlayerLifeState.SpriteWitheringAndScroll;
+                        ? PlayerLifeState.GameOver
+                        : PlayerLifeState.Wiping;
                     Version++;
                 }
                 break;

@@ -1,5 +1,3 @@
-using KingsValley1.Extraction.Core;
-
 namespace KingsValley1.Extraction.Gameplay;
 /// <summary>
 /// Self-running door-to-door visitor.

@@ -2,7 +2,6 @@ namespace KingsValley1.Extraction.Gameplay;
 
 using System.Collections.Generic;
 using System.Linq;
-using KingsValley1.Extraction.ProRunner;
 using KingsValley1.Extraction.Stages;
 
 /// <summary>

@@ -20,6 +20,11 @@ public sealed record WorldMapProfile(
     public byte GoalHiddenOutlineY { get; init; }
     public int GoalPauseCalls { get; init; }
     public MapMarker[]? PageMarkers { get; init; }
+    /// <summary>
+    /// Where a side door (a door whose recorded destination is 0) leads, and the pyramid whose
+    /// door to pyramid 1 ends a custom level: pyramid 1, the goal's destination.
+    /// </summary>
+    public int SideDoorDestinationPyramid { get; init; } = 1;
 
     public static WorldMapProfile FromCartridge(byte[] image)
     {

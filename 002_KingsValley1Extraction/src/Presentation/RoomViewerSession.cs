@@ -1,7 +1,7 @@
 using KingsValley1.Extraction.Gameplay;
 using KingsValley1.Extraction.Rooms;
 using KingsValley1.Extraction.Stages;
-using WagenheimerMsxGraphicsVideoTms9918 = global::Wagenheimer.MsxGraphics.Video;
+using WagenheimerMsxGraphicsVideoTms9918 = global::Garmetix.MsxGraphics.Video;
 
 namespace KingsValley1.Extraction.Presentation;
 
@@ -390,9 +390,9 @@ public sealed class RoomViewerSession
         {
             var table = (regs[2] & 15) << 10;
             if (Player.Digging is { } dig) foreach (var t in dig.VisualTiles)
-                    { int col = t.Key.Col - view; if (col is >=0 and <32 && t.Key.Row is >=1 and <=22) vram[table + t.Key.Row * 32 + col] = t.Value; }
+                    { int col = t.Key.X - view; if (col is >=0 and <32 && t.Key.Y is >=1 and <=22) vram[table + t.Key.Y * 32 + col] = t.Value; }
             foreach (var k in Knives) foreach (var t in k.VisualTiles)
-                { int col = t.Key.Col - view; if (col is >= 0 and < 32 && t.Key.Row is >= 1 and <= 22) vram[table + t.Key.Row * 32 + col] = t.Value; }
+                { int col = t.Key.x - view; if (col is >= 0 and < 32 && t.Key.y is >= 1 and <= 22) vram[table + t.Key.y * 32 + col] = t.Value; }
             WriteHud(vram, regs);
         }
         if (Player!=null && _life!=null)
@@ -416,8 +416,8 @@ public sealed class RoomViewerSession
         if (Player != null) foreach (var d in _rotatingDoors)
             foreach (var t in d.VisualTiles)
             {
-                int col=t.Key.Col-view;
-                if (col is >=0 and <32) vram[((regs[2]&15)<<10)+t.Key.Row*32+col]=t.Value;
+                int col=t.Key.X-view;
+                if (col is >=0 and <32) vram[((regs[2]&15)<<10)+t.Key.Y*32+col]=t.Value;
             }
         if (Player != null) _animation.Apply(vram, regs, _animationTick);
         return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(vram, regs);
@@ -741,9 +741,9 @@ public sealed class RoomViewerSession
                 // The door is copied with `with {}` so that redirecting its destination never
                 // alters the stage's own door.
                 var worldDoor=exit.Door with {};
-                // Outside custom levels, a side door (target room 0) leads to the profile's
-                // side-door destination pyramid.
-                if (!_customLevel&&worldDoor.TargetRoom==0) worldDoor.DestinationPyramid=_worldMapProfile.SideDoorDestinationPyramid;
+                // Outside custom levels, a side door (recorded destination 0) leads to the
+                // profile's side-door destination pyramid.
+                worldDoor=WorldDoor(worldDoor);
                 _worldMap=new(_worldMapProfile,_worldTick,Pyramid+1,worldDoor,_mapPresentation?.GoalMusicGateCall??0,_customLevel?_worldMapProfile.SideDoorDestinationPyramid:null); break;
             case TransitAction.Arrived:
                 // Exits in a completed pyramid finish their entry open. Other exits close behind
@@ -754,6 +754,8 @@ public sealed class RoomViewerSession
         }
         return true;
     }
+
+    private NativeDoor WorldDoor(NativeDoor door)=>!_customLevel&&door.DestinationPyramid==0?door with{DestinationPyramid=_worldMapProfile.SideDoorDestinationPyramid}:door;
 
     private bool StepWorldMap()
     {
@@ -1000,9 +1002,8 @@ public sealed class RoomViewerSession
         _knives.Clear();foreach(var k in d.Knives) _knives.Add((k.ObjectIndex,KnifeFlight.FromSnapshot(_items.Map,_knife,k.Flight)));
         for(int i=0;i<_exits.Count;i++) _exits[i].Restore(d.Exits[i]);
         _activeExit=d.ActiveExit is {} index&&(index<0||index>=_exits.Count)?throw new InvalidDataException("Save state names an exit this stage does not have."):d.ActiveExit is {} valid?_exits[valid]:null; _doorTransit=d.Transit is {} t?ExitTransit.FromSnapshot(_activeExit!,t):null;
-        // The rebuilt map door gets no destination on the expanded disk. On the cartridge it gets
-        // the side-door destination.
-        _worldMap=null; if(d.WorldMap is {} m) { _worldMap=new(_worldMapProfile,m.InitialTimer,m.SourcePyramid,_activeExit!.Door with{DestinationPyramid=IsExpanded?null:_worldMapProfile.SideDoorDestinationPyramid},_mapPresentation?.GoalMusicGateCall??0,_customLevel?_worldMapProfile.SideDoorDestinationPyramid:null);_worldMap.Restore(m); }
+        // The map door is rebuilt the same way Depart builds it.
+        _worldMap=null; if(d.WorldMap is {} m) { _worldMap=new(_worldMapProfile,m.InitialTimer,m.SourcePyramid,WorldDoor(_activeExit!.Door),_mapPresentation?.GoalMusicGateCall??0,_customLevel?_worldMapProfile.SideDoorDestinationPyramid:null);_worldMap.Restore(m); }
         for(int i=0;i<d.TrapWalls.Length;i++) _trapWalls[i].Restore(d.TrapWalls[i]);
         if (d.RotatingDoors.Length==0) _rotatingDoors.Clear();
         else for(int i=0;i<_rotatingDoors.Count;i++) _rotatingDoors[i].Restore(d.RotatingDoors[i]);

@@ -14,7 +14,7 @@ public static class NativeRoomAssembler
     /// Returns terrain with object cells restored, plus one layer per object listing its cells.
     /// Knives get layers only when initializeKnives is set.
     /// </summary>
-    public static NativeRoomAssembly Assemble(NativeStage stage,bool initializeKnives=false)
+    public static NativeRoomAssembly Assemble(this NativeStage stage,bool initializeKnives=false)
     {
         if(stage.Terrain.Length!=22||stage.Width is not(32 or 64 or 96)||stage.Terrain.Any(row=>row.Length!=stage.Width))
             throw new InvalidDataException("Invalid native terrain dimensions.");
