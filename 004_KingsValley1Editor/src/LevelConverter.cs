@@ -38,7 +38,7 @@ public static class LevelConverter
     public static NativeStage ToNative(CustomLevel level)
     {
         var width = level.Terrain.Width;
-        var terrain = Enumerable.Range(0, 22).Select(y => Enumerable.Range(0, width).Select(x => level.Terrain[x, y]).ToArray()).ToArray();
+        var terrain = Enumerable.Range(0, 22).Select(y => Enumerable.Range(0, width).Select(x => (int)level.Terrain[x, y]).ToArray()).ToArray();
         var doors = Enumerable.Range(0, 4).Select(slot =>
         {
             var d = level.Doors.FirstOrDefault(d => d.Slot == slot);

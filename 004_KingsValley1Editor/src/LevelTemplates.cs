@@ -45,22 +45,22 @@ public static class LevelTemplates
         // The gate points onward. In a pyramid that does not exist yet it would be a loose end
         // the validator flags, so it points back to the first one instead.
         var door = new LevelDoor(
+            Slot: 0,
             Room: 0,
-            CellX: 0,
-            PixelX: 32,
-            PixelY: 152,
-            TargetPyramid: templatePyramid + 2 > pyramidCount ? 1 : templatePyramid + 2,
-            TargetRoom: 1);
+            X: 32,
+            Y: 152,
+            Destination: templatePyramid + 2 > pyramidCount ? 1 : templatePyramid + 2,
+            Direction: 1);
 
         // Objects start empty. The door aims two pyramids ahead and wraps to 1 past the end, so
         // template 2 of 4 leads to 4 and template 3 of 4 leads to 1.
         return new CustomLevel(
             Name: name,
-            Summary: "",
+            Author: "",
             Edition: edition,
             SourceSha1: sourceSha1,
             TemplatePyramid: templatePyramid,
-            IconTile: null,
+            DerivedFrom: null,
             Terrain: new TerrainGrid(LevelCodec.RoomWidth, rooms),
             Doors: [door],
             Objects: ImmutableCollectionsMarshal.AsImmutableArray(Array.Empty<LevelObject>()));

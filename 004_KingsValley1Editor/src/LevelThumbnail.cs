@@ -62,7 +62,7 @@ public sealed record LevelThumbnail(int Width, int Height, ThumbnailPixel[] Pixe
                 "gem"          => (ThumbnailPixel.Gem, 2, 2, -1),   // sits on the cell below
                 "mummy"        => (ThumbnailPixel.Mummy, 2, 2, 0),
                 "knife" or "pickaxe" => (ThumbnailPixel.Tool, 1, 1, 0),
-                "rotatingDoor" or "trapWall" => (ThumbnailPixel.Gate, 2, 2, 0),
+                "rotatingDoor" or "trapWall" => (ThumbnailPixel.Mechanism, 2, 2, 0),
                 _ => (ThumbnailPixel.Empty, 0, 0, 0),
             };
             // Unknown kinds have zero size and draw nothing. A gem's offset lifts it one row, and
