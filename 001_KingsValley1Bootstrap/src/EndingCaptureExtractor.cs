@@ -108,7 +108,7 @@ public static class EndingCaptureExtractor
         Directory.CreateDirectory(outputDirectory);
         ending.Save(outputDirectory);
         File.WriteAllText(Path.Combine(outputDirectory, "ending-audit.json"), JsonSerializer.Serialize(
-            new { romSha1 = Convert.ToHexString(SHA1.HashData(rom)).ToLowerInvariant(), complete = true,
+            new { SourceSha1 = Convert.ToHexString(SHA1.HashData(rom)).ToLowerInvariant(), Passed = true,
               calls, screens = frames.Count, substateOrder = distinct,
               substateStarts = distinct.Select(s => subStatuses.IndexOf(s)).ToArray(),
               musicCallIndex = musicStart, musicSeconds = 11,

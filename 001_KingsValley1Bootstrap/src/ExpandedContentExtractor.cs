@@ -84,13 +84,13 @@ public static class ExpandedContentExtractor
                 // terrainDifferences is counted per stage, so a terrain mismatch fails every room
                 // of that stage.
                 if (terrainDifferences != 0 || differences != 0) failures++;
-                results.Add(new { stage = stageIndex + 1, room, terrainDifferences, semanticDifferences = differences, backdrop = registers[7] });
+                results.Add(new { Pyramid = stageIndex + 1, room, MapDifferences = terrainDifferences, PixelDifferences = differences, backdrop = registers[7] });
             }
         }
         // Hashes every file in Rooms, including the first-room sprite dumps, before
         // room-audit.json is written.
-        var roomFiles = Directory.GetFiles(rooms).Select(path => new { Name = Path.GetFileName(path), Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))) }).ToArray();
-        File.WriteAllText(Path.Combine(rooms, "room-audit.json"), JsonSerializer.Serialize(new { nativeNonSpriteAudit = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090", semanticEquality = failures == 0, results, files = roomFiles }, new JsonSerializerOptions { WriteIndented = true }));
+        var roomFiles = Directory.GetFiles(rooms).Select(path => new { File = Path.GetFileName(path), Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))) }).ToArray();
+        File.WriteAllText(Path.Combine(rooms, "room-audit.json"), JsonSerializer.Serialize(new { SourceSha1 = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090", Passed = failures == 0, Results = results, Files = roomFiles }, new JsonSerializerOptions { WriteIndented = true }));
         string presentation = Path.Combine(output, "Presentation");
         Directory.CreateDirectory(presentation);
         ExtractTitleScreens(disk, presentation);

@@ -144,8 +144,8 @@ public static class ExpandedEndingExtractor
         reconstructed.Save(output);
         File.WriteAllText(Path.Combine(output, "ending-audit.json"), JsonSerializer.Serialize(new
         {
-            romSha256 = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090",
-            validated = true,
+            SourceSha1 = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090",
+            Passed = true,
             calls = frames.Count,
             substates = observed, substateOffsets = observed.Select(s => subStates.IndexOf(s)).ToArray(),
             musicCall = musicFrame,

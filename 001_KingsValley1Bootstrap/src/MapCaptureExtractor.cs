@@ -265,8 +265,8 @@ public static class MapCaptureExtractor
         // measured. The hashes are lowercase hex SHA-256 of the exact bytes written.
         File.WriteAllText(Path.Combine(outputDirectory, "world-map-audit.json"), JsonSerializer.Serialize(new
         {
-            RomSha1 = profile.SourceSha1,
-            NativeExecution = true,
+            SourceSha1 = profile.SourceSha1,
+            Passed = true,
             Width = 256,
             Height = 192,
             VramBytes = setupVram.Length,
@@ -285,9 +285,9 @@ public static class MapCaptureExtractor
             GoalFrame = profile.GoalPoint,
             GoalHiddenMask = profile.GoalHiddenOutlineY,
             profile.GoalPauseCalls,
-            NativeGoalHandoffMatches = handoffMatches,
+            GoalPositionPassed = handoffMatches,
             FinalPauseCalls = finalPause,
-            GoalNativeCall = nextPyramidCall,
+            GoalMusicGateCall = nextPyramidCall,
             FinalConveyorNativeCall = conveyorCall,
             Timing = "Destination marker updates on call 88; final pause is 129 native calls after the music-ended prerequisite. Total duration depends on native music playback.",
             DirectionCases = 60,

@@ -154,6 +154,6 @@ public static class NativeFallAudioExtractor
     /// Offsets are relative to the period start, so two periods compare element by element.
     /// </summary>
     private static (long Sample, byte Register, byte Value)[] Period(VgmFile vgm, long start, long length) =>
-        vgm.Events.Where(e => e.Sample >= start && e.Sample < start + length && e.Kind == VgmEventKind.AyWrite)
+        vgm.Events.Where(e => e.Sample >= start && e.Sample < start + length && e.Kind == VgmEventKind.Psg)
            .Select(e => (e.Sample - start, e.P0, e.P1)).ToArray();
 }

@@ -1,6 +1,5 @@
 namespace KingsValley1.Bootstrap;
 
-public enum StartupPhase { NeedsRom, Extracting, Error, Ready, Guide }
 public enum EditionKind { OriginalCartridge, ExpandedDisk }
 /// <summary>
 /// Listed first, so a default EditionAvailability is NotFound.

@@ -98,19 +98,19 @@ public static class RoomCaptureExtractor
                     var collected=NativeRoomRenderer.BuildVram(nativeVram,nativeRegisters,room.Compose(new HashSet<int>{gemObject}),page,tileTable);
                     WriteRgb(Path.Combine(output,"first-room-gem-collected.rgb"),Tms9918.DecodeScreen2(collected,nativeRegisters,true));
                 }
-                results.Add(new{pyramid=pyramid+1,room=page,platformCells,roomCells,differences,examples});
+                results.Add(new{Pyramid=pyramid+1,room=page,platformCells,roomCells,MapDifferences=platformCells+roomCells,PixelDifferences=differences,examples});
             }
         }
         // The file list covers whatever the output directory holds at this point, in sorted order.
         // The audit itself is not yet in it.
         File.WriteAllText(Path.Combine(output,"room-audit.json"),JsonSerializer.Serialize(new
         {
-            sourceSha1=inventory.SourceSha1,imageSha256=Convert.ToHexString(SHA256.HashData(image)),passed=failures==0,
+            SourceSha1=inventory.SourceSha1,imageSha256=Convert.ToHexString(SHA256.HashData(image)),Passed=failures==0,
             roomRenderer=render,stageSetup=setupAddress,tileTableReader=tileUpdateAddress,scrollWriter=backgroundAddress,
-            files=Directory.EnumerateFiles(output).Order().Select(path=>new
-            {file=Path.GetFileName(path),sha256=Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)))}).ToArray(),
+            Files=Directory.EnumerateFiles(output).Order().Select(path=>new
+            {File=Path.GetFileName(path),Sha256=Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)))}).ToArray(),
             scope="Static native-setup map and SCREEN 2 background comparison inside MiniMsx. Includes native grounded-knife initialization. Actors, exit animation and independent reference validation remain separate.",
-            warnings=msx.Warnings,results
+            warnings=msx.Warnings,Results=results
         },new JsonSerializerOptions{WriteIndented=true}));
         if(failures!=0)throw new InvalidDataException($"Native room validation failed in {failures} comparisons.");
         log?.Invoke($"Validated {results.Count} room backgrounds.");

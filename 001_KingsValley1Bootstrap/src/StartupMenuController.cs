@@ -85,7 +85,7 @@ public sealed class StartupMenuController
             var ed = Editions[i];
             if (ed.Kind == ActiveEdition || !ed.IsAvailable) continue;
             string verb = ed.Availability == EditionAvailability.Ready ? "SWITCH TO" : "EXTRACT";
-            yield return new MenuItem($"{verb} {ed.ShortTitle}", i == 0 ? MenuAction.SwitchToHardware : MenuAction.SwitchToReconstruction);
+            yield return new MenuItem($"{verb} {ed.ShortTitle}", i == 0 ? MenuAction.ActivateEdition1 : MenuAction.ActivateEdition2);
         }
     }
 

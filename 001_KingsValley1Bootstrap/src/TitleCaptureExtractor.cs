@@ -236,8 +236,8 @@ public static class TitleCaptureExtractor
             NativeFrameStream.AuditName(stem)),
             JsonSerializer.Serialize(new
             {
-                romSha1 = sha1,
-                complete = true,
+                SourceSha1 = sha1,
+                Passed = true,
                 frames = recording.Frames.Length,
                 states = order,
                 startTimer = recording.StartTimer,
