@@ -7,6 +7,11 @@ public sealed class AudioProfile
     public string Name { get; init; } = "Original";
     public int Oversample { get; set; } = 4;
     public static AudioProfile Original => new();
+    private static readonly string[] Names = ["Original", "Stereo", "Remaster"];
+
+    /// <summary>Finds a profile by name, ignoring case.</summary>
+    public static AudioProfile ByName(string name) =>
+        new() { Name = Names.FirstOrDefault(n => n.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Unknown audio profile: " + name, nameof(name)) };
     public AudioProfile WithOversample(int oversample) => new() { Name = Name, Oversample = oversample };
 }
 

@@ -1,9 +1,9 @@
 using System.Diagnostics;
 
-using Wagenheimer.MsxAudio.Mixing;
-using Wagenheimer.MsxAudio.MonoGame;
-using Wagenheimer.MsxAudio.Playback;
-using Wagenheimer.MsxAudio.Songs;
+using Garmetix.MsxAudio.Mixing;
+using Garmetix.MsxAudio.MonoGame;
+using Garmetix.MsxAudio.Playback;
+using Garmetix.MsxAudio.Songs;
 
 namespace KingsValley1.Desktop;
 

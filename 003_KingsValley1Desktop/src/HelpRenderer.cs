@@ -43,9 +43,9 @@ internal static class HelpRenderer
 
         switch (book.Page)
         {
-            case HelpPage.GoalControls: DrawGoalAndControls(batch, font, art); break;
-            case HelpPage.ItemsEnemies: DrawItems(batch, font, art); break;
-            case HelpPage.DangersDoors: DrawDangers(batch, font, art); break;
+            case HelpPage.GoalAndControls: DrawGoalAndControls(batch, font, art); break;
+            case HelpPage.Items: DrawItems(batch, font, art); break;
+            case HelpPage.DangersAndDoors: DrawDangers(batch, font, art); break;
             // Any page other than the three game pages draws the app page, including values not
             // named here.
             default: DrawRemake(batch, font, devShortcuts); break;
@@ -69,7 +69,7 @@ internal static class HelpRenderer
         {
             // The "| APP" divider goes just before the AppSettings tab and pushes later tabs 36 px
             // right. It is drawn only if AppSettings appears in Pages.
-            if (page == HelpPage.AppSettings)
+            if (page == HelpPage.RemakeAndRom)
             {
                 font.DrawString(batch, "| APP", x, 7, AppTint);
                 x += 36;

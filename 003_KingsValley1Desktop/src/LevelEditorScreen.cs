@@ -6,7 +6,7 @@ using KingsValley1.Extraction.Stages;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Wagenheimer.MsxGraphics.Video;
+using Garmetix.MsxGraphics.Video;
 
 namespace KingsValley1.Desktop;
 
@@ -211,7 +211,7 @@ internal sealed class LevelEditorScreen : IDisposable
     public string? Path => _path;
     int LogicalWidth => _logicalWidth;
 
-    LevelEdition Edition => _session.IsExpanded ? LevelEdition.King2 : LevelEdition.King1;
+    LevelEdition Edition => _session.IsExpanded ? LevelEdition.Expanded : LevelEdition.Cartridge;
 
     CustomLevel FromPyramid(int pyramid) => LevelConverter.FromNative(_session.OriginalStage(pyramid), Edition, _session.SourceSha1, pyramid);
 

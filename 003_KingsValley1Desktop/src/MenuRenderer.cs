@@ -63,11 +63,11 @@ internal static class MenuRenderer
 
         // Two editions use 13 px rows starting at 104, just below the info box, which ends at y
         // 99.
-        var rowH = menu.Phase == StartupPhase.SelectEdition && menu.Editions.Length == 2 ? 13 : 14;
+        var rowH = menu.Phase == StartupPhase.NeedsRom && menu.Editions.Length == 2 ? 13 : 14;
         var top = menu.Phase switch
         {
-            StartupPhase.Browse => 168,
-            StartupPhase.SelectEdition when menu.Editions.Length == 2 => 104,
+            StartupPhase.Guide => 168,
+            StartupPhase.NeedsRom when menu.Editions.Length == 2 => 104,
             _ => 114,
         };
         // Pulls the list up so the last 12 px row ends above the panel's bottom border. For
@@ -99,11 +99,11 @@ internal static class MenuRenderer
         font.DrawCentered(batch, "KING'S VALLEY I", 128, 20, TitleColor);
         font.DrawCentered(batch, "INDEPENDENT REMAKE", 128, 31, MutedColor);
 
-        if (menu.Phase == StartupPhase.Browse)
+        if (menu.Phase == StartupPhase.Guide)
         {
             DrawGuideLines(batch, font, 46);
         }
-        else if (menu.Phase == StartupPhase.Preparing)
+        else if (menu.Phase == StartupPhase.Extracting)
         {
             font.DrawCentered(batch, "PREPARING GAME DATA...", 128, 72, TitleColor);
             // Shows at most four wrapped lines of 34 characters. Any further text is not drawn.
@@ -112,7 +112,7 @@ internal static class MenuRenderer
                 font.DrawCentered(batch, line, 128, 92 + i * 10, TextColor);
             }
         }
-        else if (menu.Phase is StartupPhase.Failed)
+        else if (menu.Phase is StartupPhase.Error)
         {
             font.DrawCentered(batch, "UNABLE TO PREPARE SOURCE", 128, 52, ErrorColor);
             foreach (var (line, i) in Wrap(menu.ErrorMessage, 34).Take(4).Select((l, i) => (l, i)))
@@ -131,8 +131,8 @@ internal static class MenuRenderer
                 font.DrawCentered(batch, edition.HashHint, 128, 68, MutedColor);
                 var status = edition.Availability switch
                 {
-                    EditionAvailability.CachedGeneratedData => "CACHED - READY TO PLAY",
-                    EditionAvailability.ExampleFilesFound => "FOUND IN FOLDER - READY TO EXTRACT",
+                    EditionAvailability.Ready => "CACHED - READY TO PLAY",
+                    EditionAvailability.FoundInFolder => "FOUND IN FOLDER - READY TO EXTRACT",
                     _ => "PUT IN GAME/ROMS FOLDER OR BROWSE",
                 };
                 font.DrawCentered(

@@ -9,7 +9,7 @@ using KingsValley1.Extraction.Stages;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Wagenheimer.MsxGraphics.Video;
+using Garmetix.MsxGraphics.Video;
 using MonoGameColor = Microsoft.Xna.Framework.Color;
 using MonoGameGame = Microsoft.Xna.Framework.Game;
 using MonoGameGraphicsDeviceManager = Microsoft.Xna.Framework.GraphicsDeviceManager;
@@ -58,6 +58,8 @@ internal sealed class RoomViewerGame : MonoGameGame
     private string _customTitle = "";
     private LevelEditorScreen? _editorScreen;
     internal const string LogFileName = "kingsvalley1.log";
+    /// <summary>The native picture every screen is composed at.</summary>
+    private const int ScreenWidth = 256, ScreenHeight = 192;
     private readonly string? _editorSmoke;
     private int _smokeFrame;
     private string? _smokeCapture;
@@ -198,7 +200,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             _startupMenu = new StartupMenuController(session != null && !showStartupMenu, session?.EditionName ?? "", _editions);
         _graphics = new MonoGameGraphicsDeviceManager(this)
         {
-            PreferredBackBufferWidth = NativeViewport.Width * 4,
+            PreferredBackBufferWidth = ScreenWidth * 4,
             PreferredBackBufferHeight = 848,
             SynchronizeWithVerticalRetrace = true,
             IsFullScreen = evidence is null && !FrameCapture.Deterministic && _preferences.Fullscreen
@@ -276,9 +278,9 @@ internal sealed class RoomViewerGame : MonoGameGame
         _font = new PixelFont(GraphicsDevice);
         // The UI picture is always the native 256x192, so menus and help are laid out in native
         // pixels and scaled like the scene.
-        _uiTarget = new RenderTarget2D(GraphicsDevice, NativeViewport.Width, 192);
+        _uiTarget = new RenderTarget2D(GraphicsDevice, ScreenWidth, 192);
         // Holds save-slot screenshots at scale 1, the layout LoadBmpTexture expects back.
-        _shotTarget = new RenderTarget2D(GraphicsDevice, NativeViewport.Width, 192);
+        _shotTarget = new RenderTarget2D(GraphicsDevice, ScreenWidth, 192);
         if (_session != null)
         {
             LoadSessionResources();
@@ -312,14 +314,14 @@ internal sealed class RoomViewerGame : MonoGameGame
         // previous session's set.
         DisposeSessionTextures();
         // Gets no pixels here; Refresh, called at the end, fills it.
-        _background = new MonoGameTexture2D(GraphicsDevice, NativeViewport.Width, NativeViewport.Height);
-        _actors = new MonoGameTexture2D(GraphicsDevice, NativeViewport.Width, NativeViewport.Height);
+        _background = new MonoGameTexture2D(GraphicsDevice, ScreenWidth, ScreenHeight);
+        _actors = new MonoGameTexture2D(GraphicsDevice, ScreenWidth, ScreenHeight);
         _actors.SetData(Colors(session.ActorIndices(), true));
         _doorFront = new MonoGameTexture2D(GraphicsDevice, 16, 32);
         _doorFront.SetData(Colors(session.DoorFrontIndices(), true));
         if (session.HasTitleScreen)
         {
-            _titleArt = new MonoGameTexture2D(GraphicsDevice, NativeViewport.Width, NativeViewport.Height);
+            _titleArt = new MonoGameTexture2D(GraphicsDevice, ScreenWidth, ScreenHeight);
             var indices = session.TitleScreenIndices();
             _titleArt.SetData(Colors(indices));
             // The logo bounds come from the same indices, so the startup art crops to the band
@@ -328,7 +330,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         }
         if (_startupMenu != null)
             _startupMenu.ActiveEdition = session.IsExpanded
-                ? EditionKind.FortyPyramidAreas : EditionKind.PlayChoice;
+                ? EditionKind.ExpandedDisk : EditionKind.OriginalCartridge;
         SetWindowIconFromPlayerSprite(session);
         // One map-marker texture per pattern and colour pair the session lists; DrawMapMarker
         // looks them up by that pair.
@@ -369,7 +371,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         {
             _titlePhase = TitlePhase.None;
             _lab = true;
-            session.StartPlayerLab(start.Pyramid, enterPyramid: start.Position is null, start.Position);
+            session.StartPlayerLab(start.Pyramid, enterThroughDoor: start.Position is null, start.Position);
             Console.WriteLine($"[Demo] KV1_START pyramid {start.Pyramid + 1} at {start.Position?.ToString() ?? "the entry door"}");
         }
         else if ((_motionSmoke || _startLab) && _evidence is null && !_inStartup &&
@@ -443,7 +445,7 @@ internal sealed class RoomViewerGame : MonoGameGame
     private bool CanSaveState =>
         _session is not null && _lab && !_attractDemo && _titlePhase == TitlePhase.None &&
         _session.Player != null && !_session.DoorTransitionActive && !_session.Scrolling &&
-        _session.LifeState == PlayerLifeState.Active;
+        _session.LifeState == PlayerLifeState.Alive;
 
     /// <summary>
     /// Thumbnails are released first so a deleted or replaced slot never shows its old picture.
@@ -479,9 +481,9 @@ internal sealed class RoomViewerGame : MonoGameGame
         // * 192 * 4 = 196662 bytes gives no thumbnail.
         var bytes = File.ReadAllBytes(path);
         const int PixelsOffset = 54;
-        if (bytes.Length < PixelsOffset + NativeViewport.Width * NativeViewport.Height * 4)
+        if (bytes.Length < PixelsOffset + ScreenWidth * ScreenHeight * 4)
             return null;
-        var pixels = new MonoGameColor[NativeViewport.Width * NativeViewport.Height];
+        var pixels = new MonoGameColor[ScreenWidth * ScreenHeight];
         var offset = PixelsOffset;
         for (var i = 0; i < pixels.Length; i++)
         {
@@ -490,7 +492,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             pixels[i] = new MonoGameColor(bytes[offset + 2], bytes[offset + 1], bytes[offset], (byte)255);
             offset += 4;
         }
-        var texture = new MonoGameTexture2D(GraphicsDevice, NativeViewport.Width, NativeViewport.Height);
+        var texture = new MonoGameTexture2D(GraphicsDevice, ScreenWidth, ScreenHeight);
         texture.SetData(pixels);
         return texture;
     }
@@ -507,15 +509,15 @@ internal sealed class RoomViewerGame : MonoGameGame
         GraphicsDevice.SetRenderTarget(_shotTarget);
         GraphicsDevice.Clear(MonoGameColor.Black);
         _batch!.Begin(samplerState: SamplerState.PointClamp);
-        DrawSessionScene(new NativeViewport(0, 0, NativeViewport.Width, NativeViewport.Height, 1));
+        DrawSessionScene(new NativeViewport(0, 0, ScreenWidth, ScreenHeight, 1));
         _batch.End();
         FrameCapture.BindScreen(GraphicsDevice);
-        var pixels = new MonoGameColor[NativeViewport.Width * NativeViewport.Height];
+        var pixels = new MonoGameColor[ScreenWidth * ScreenHeight];
         _shotTarget.GetData(pixels);
         using var stream = new MemoryStream();
         using (var writer = new BinaryWriter(stream))
         {
-            const int PixelBytes = NativeViewport.Width * NativeViewport.Height * 4;
+            const int PixelBytes = ScreenWidth * ScreenHeight * 4;
             // The "BM" signature, then file size 54 + 196608, a reserved zero and the pixel offset
             // 54.
             writer.Write((ushort)0x4D42);
@@ -525,8 +527,8 @@ internal sealed class RoomViewerGame : MonoGameGame
             // A 40-byte info header follows. The negative height marks the rows as top-down, the
             // order GetData returns and LoadBmpTexture reads.
             writer.Write(40);
-            writer.Write(NativeViewport.Width);
-            writer.Write(-NativeViewport.Height);
+            writer.Write(ScreenWidth);
+            writer.Write(-ScreenHeight);
             writer.Write((ushort)1);
             writer.Write((ushort)32);
             writer.Write(0);
@@ -645,7 +647,7 @@ internal sealed class RoomViewerGame : MonoGameGame
     {
         if (_cache is null || _startupMenu is null || _extractTask != null)
             return;
-        // Kept for UsePortedCartridge, which retries with the same bytes.
+        // Kept for RetryExtraction, which retries with the same bytes.
         _pendingBytes = sourceBytes;
         lock (_statusLock) _extractStatus = "Preparing content...";
         _startupMenu.BeginExtraction("Preparing content...");
@@ -736,7 +738,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         _inStartup = false;
         _systemMenu.Close();
         _lab = true;
-        _session!.StartPlayerLab(0, enterPyramid: true);
+        _session!.StartPlayerLab(0, enterThroughDoor: true);
         // Sound 11 is skipped while music already plays, so a running track is not started over.
         // Other sounds play as queued.
         foreach (var id in _session.DrainSounds())
@@ -760,7 +762,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             return;
         }
         // The demo steps once per update, with no live input.
-        _session!.StepPlayer();
+        _session!.StepPlayer(0);
         if (_session.DemoFinished)
         {
             EndAttractDemo(true);
@@ -824,7 +826,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         else if (_lab)
         {
             _titlePhase = TitlePhase.None;
-            _session.StartPlayerLab(0, enterPyramid: true);
+            _session.StartPlayerLab(0, enterThroughDoor: true);
         }
         DispatchAudio();
         Refresh();
@@ -921,7 +923,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                 // Pointer position in native pixels. With the picture at X 64 and 1024 wide, a
                 // pointer at 576 maps to (576 - 64) * 256 / 1024 = 128. The size check avoids
                 // dividing by a zero-sized viewport.
-                var mx = (mouse.X - viewport.X) * NativeViewport.Width / viewport.Width;
+                var mx = (mouse.X - viewport.X) * ScreenWidth / viewport.Width;
                 var my = (mouse.Y - viewport.Y) * 192 / viewport.Height;
                 for (var i = 0; i < bounds.Length; i++)
                     if (bounds[i].Contains(mx, my))
@@ -954,45 +956,45 @@ internal sealed class RoomViewerGame : MonoGameGame
         // Actions that need a session do nothing until one exists.
         switch (action)
         {
-            case MenuAction.StartGame:
+            case MenuAction.Play:
                 if (_session is null) break;
                 _systemMenu.Close();
                 BeginStartingFromMenu();
                 break;
-            case MenuAction.AreaEditor:
+            case MenuAction.OpenLevelEditor:
                 if (_session is null) break;
                 _inStartup = false;
                 _systemMenu.Close();
                 OpenEditor();
                 break;
-            case MenuAction.PlayCustomLevel:
+            case MenuAction.PlayCustomLevels:
                 if (_session is null) break;
                 _inStartup = false;
                 _systemMenu.Close();
                 OpenEditor();
                 _editorScreen!.OpenPlayBrowser();
                 break;
-            case MenuAction.UseExpandedCartridge:
+            case MenuAction.ActivateEdition1:
                 // A catalogue shorter than the index needs leaves the action without effect.
                 if (_editions.Length >= 1) ActivateEdition(_editions[0]);
                 break;
-            case MenuAction.UseBaseCartridge:
+            case MenuAction.ActivateEdition2:
                 if (_editions.Length >= 2) ActivateEdition(_editions[1]);
                 break;
-            case MenuAction.OpenCartridgeDialog:
+            case MenuAction.SelectRom:
                 // No second dialog opens while one is pending.
                 if (_browseTask is not null) break;
                 Console.WriteLine("[Startup] opening the cartridge dialog");
                 _browseTask = CartridgePicker.SelectAsync();
                 break;
-            case MenuAction.UsePortedCartridge:
+            case MenuAction.RetryExtraction:
                 if (_pendingBytes is null) break;
                 StartExtraction(_pendingBytes);
                 break;
             case MenuAction.OpenReport:
                 ReportLauncher.Open(_lastReportPath);
                 break;
-            case MenuAction.Exit:
+            case MenuAction.Quit:
                 Exit();
                 break;
         }
@@ -1005,7 +1007,7 @@ internal sealed class RoomViewerGame : MonoGameGame
     private void ActivateEdition(EditionEntry entry)
     {
         if (_cache is null) return;
-        if (entry.Availability == EditionAvailability.Cached)
+        if (entry.Availability == EditionAvailability.Ready)
         {
             var bytes = EditionCatalog.LoadSourceBytes(_cache, entry);
             // Prepare runs on the game thread here, without progress reporting.
@@ -1017,7 +1019,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             LoadSessionResources();
             // Chosen from the startup dialog's choice page, the dialog stays open with the new
             // edition marked ready instead of jumping to the title.
-            if (_inStartup && _startupMenu?.Phase == StartupPhase.Choose)
+            if (_inStartup && _startupMenu?.Phase == StartupPhase.NeedsRom)
             {
                 _startupMenu.CompleteExtraction(_session.EditionName);
                 Window.Title = "King's Valley I";
@@ -1026,7 +1028,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             _inStartup = false;
             StartTitleSequence();
         }
-        else if (entry.Availability == EditionAvailability.Portable)
+        else if (entry.Availability == EditionAvailability.FoundInFolder)
         {
             try
             {
@@ -1038,7 +1040,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             }
         }
         else
-            HandleStartupAction(MenuAction.OpenCartridgeDialog);
+            HandleStartupAction(MenuAction.SelectRom);
     }
 
     /// <summary>
@@ -1229,7 +1231,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                     // and 148-161 for the second, around the cursor rows drawn at 136 and 152.
                     if (mouseMoved && viewport.Width > 0 && viewport.Height > 0)
                     {
-                        var mx = (mouse.X - viewport.X) * NativeViewport.Width / viewport.Width;
+                        var mx = (mouse.X - viewport.X) * ScreenWidth / viewport.Width;
                         var my = (mouse.Y - viewport.Y) * 192 / viewport.Height;
                         if (mx is >= 88 and <= 168 && my is >= 132 and <= 145) _titleSelection = 0;
                         else if (mx is >= 88 and <= 168 && my is >= 148 and <= 161) _titleSelection = 1;
@@ -1293,7 +1295,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                         // The game timer carries on from where the start
                         // sequence left it.
                         var continued = (_titleTimer + start.EndTimer - start.StartTimer) & 255;
-                        _session.StartPlayerLab(0, enterPyramid: true, startTimer: continued);
+                        _session.StartPlayerLab(0, enterThroughDoor: true, entryTimer: continued);
                         foreach (var id in _session.DrainSounds())
                             if (id != 11 || _audio is null || !_audio.MusicPlaying)
                                 _audio?.Play(id, true);
@@ -1320,7 +1322,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                 {
                     _titlePhase = TitlePhase.None;
                     _lab = true;
-                    _session.StartPlayerLab(0, enterPyramid: true);
+                    _session.StartPlayerLab(0, enterThroughDoor: true);
                     foreach (var id in _session.DrainSounds())
                         if (id != 11 || _audio is null || !_audio.MusicPlaying)
                             _audio?.Play(id, true);
@@ -1341,7 +1343,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             // cycles the guide: -1, 0, 1, then back to -1.
             if (_startupMenu is not null && _evidence is null)
             {
-                _help.Open(HelpPage.Howto);
+                _help.Open(HelpPage.GoalAndControls);
                 _previous = keys;
                 _prevPad = pad;
                 _prevMouse = mouse;
@@ -1679,8 +1681,8 @@ internal sealed class RoomViewerGame : MonoGameGame
             var parts = target[5..].Split(',');
             var viewport = NativeViewport.Fit(GraphicsDevice.PresentationParameters.BackBufferWidth,
                 GraphicsDevice.PresentationParameters.BackBufferHeight);
-            return new Point(viewport.X + int.Parse(parts[0]) * viewport.Width / NativeViewport.Width,
-                viewport.Y + int.Parse(parts[1]) * viewport.Height / NativeViewport.Height);
+            return new Point(viewport.X + int.Parse(parts[0]) * viewport.Width / ScreenWidth,
+                viewport.Y + int.Parse(parts[1]) * viewport.Height / ScreenHeight);
         }
         return _editorScreen != null && !Playing && !_inStartup ? _editorScreen.ResolveDemoTarget(target) : null;
     }
@@ -1913,7 +1915,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             session.UseCustomStage(level.TemplatePyramid, LevelConverter.ToNative(level));
             // Kept so that leaving this pyramid counts as clearing the level.
             _testPyramid = level.TemplatePyramid;
-            session.StartPlayerLab(_testPyramid, enterPyramid: true, startAt);
+            session.StartPlayerLab(_testPyramid, enterThroughDoor: true, startAt);
             _lab = true;
             _testPlaying = true;
             DispatchAudio();
@@ -1938,7 +1940,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         {
             // Play begins at the first pyramid of the custom level, not at the template pyramid.
             session.UseCustomLevel(LevelConverter.ToNative(level), level.TemplatePyramid);
-            session.StartPlayerLab(0, enterPyramid: true);
+            session.StartPlayerLab(0, enterThroughDoor: true);
             _lab = true;
             _customPlaying = true;
             _customTitle = title;
@@ -1981,14 +1983,14 @@ internal sealed class RoomViewerGame : MonoGameGame
         var background = indices[0];
         bool Drawn(int row)
         {
-            for (var column = 0; column < NativeViewport.Width; column++)
-                if (indices[row * NativeViewport.Width + column] != background)
+            for (var column = 0; column < ScreenWidth; column++)
+                if (indices[row * ScreenWidth + column] != background)
                     return true;
             return false;
         }
         // A picture with no drawn row leaves top at 192, which selects the fallback below.
         var top = 0;
-        while (top < NativeViewport.Height && !Drawn(top))
+        while (top < ScreenHeight && !Drawn(top))
             top++;
         var bottom = top;
         // Short blank gaps inside the artwork do not end it: the band ends at
@@ -1997,13 +1999,13 @@ internal sealed class RoomViewerGame : MonoGameGame
         // Example: rows 40-60 drawn, 61-63 blank, 64-90 drawn, blank after. The three-row gap does
         // not end the band, and after rows 91-95 the band (90 - 40 = 50 rows, at least 32) ends,
         // giving top 40 and height 51.
-        for (var row = top; row < NativeViewport.Height; row++)
+        for (var row = top; row < ScreenHeight; row++)
             if (Drawn(row)) { bottom = row; blankRun = 0; }
             else if (++blankRun >= 5 && bottom - top >= 32) break;
         // A blank picture falls back to the top half.
-        return top < NativeViewport.Height
-            ? new MonoGameRectangle(0, top, NativeViewport.Width, bottom - top + 1)
-            : new MonoGameRectangle(0, 0, NativeViewport.Width, 96);
+        return top < ScreenHeight
+            ? new MonoGameRectangle(0, top, ScreenWidth, bottom - top + 1)
+            : new MonoGameRectangle(0, 0, ScreenWidth, 96);
     }
 
     // Draws the room with its mummies, player, knives, front door and map
@@ -2040,7 +2042,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         // and ends up on top.
         if (_guide < 0 && _lab && _session.ShowMummies)
             foreach (var mummy in _session.Mummies.Reverse().Where(m => m.Visible &&
-                m.X / NativeViewport.Width == _session.Room))
+                m.X / ScreenWidth == _session.Room))
             {
                 var drawX = (mummy.X & 0xff) * viewport.Scale;
                 var drawY = mummy.SpriteY * viewport.Scale;
@@ -2059,7 +2061,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         }
         if (_guide < 0 && _lab && _session.RoomActorsVisible)
             foreach (var knife in _session.Knives.Reverse().Where(k => k.SpriteVisible &&
-                k.SpriteX / NativeViewport.Width == _session.Room))
+                k.SpriteX / ScreenWidth == _session.Room))
                 _batch.Draw(
                     _knifePoses[knife.SpritePattern],
                     new MonoGameRectangle(viewport.X + ((knife.SpriteX & 0xff) * viewport.Scale),
@@ -2085,7 +2087,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             {
                 // A marker whose Y + 1 falls off the 192-row picture is not drawn. The others draw
                 // one row below their Y.
-                if (marker is not { } map || map.Y + 1 >= NativeViewport.Height)
+                if (marker is not { } map || map.Y + 1 >= ScreenHeight)
                     return;
                 _batch.Draw(_mapPoses[(map.Pattern, map.Color)],
                     new MonoGameRectangle(viewport.X + (map.X * viewport.Scale),
@@ -2252,7 +2254,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                     editor.PointerMove(c, 9);
                 editor.PointerUp();
                 // Place a gem and cycle its variant.
-                editor.Tool = EditorTool.PlaceObject;
+                editor.Tool = EditorTool.Place;
                 editor.PlaceKind = "gem";
                 editor.PointerDown(8, 8);
                 editor.PointerUp();
@@ -2318,7 +2320,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                 for (var column = 9; column <= 23; column++)
                     editor.PointerMove(column, 16);
                 editor.PointerUp();
-                editor.Tool = EditorTool.PlaceObject;
+                editor.Tool = EditorTool.Place;
                 editor.PlaceKind = "gem";
                 editor.PointerDown(15, 14);
                 editor.PointerUp();
@@ -2346,7 +2348,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                 break;
             case 277: _smokeCapture = "editor-06d-wide-room-view"; break;
             // Back to the default 1024x848 window.
-            case 278: ResizeForSmoke(NativeViewport.Width * 4, 848); break;
+            case 278: ResizeForSmoke(ScreenWidth * 4, 848); break;
             case 280:
                 // Save, then open the level browser and move down the list.
                 _editorScreen.SmokeCommand("save");
@@ -2652,7 +2654,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         // One enemy per mummy colour, using its lowest pattern, four at most.
         var enemies = _mummyPoses.GroupBy(p => p.Key.Color).Select(g => g.OrderBy(p => p.Key.Pattern).First().Value).Take(4).ToList();
         _helpArt = new HelpArt(
-            Walk(HeldTool.None), Walk(HeldTool.Pickaxe), Walk(HeldTool.Knife), enemies,
+            Walk(HeldTool.None), Walk(HeldTool.Knife), Walk(HeldTool.Pickaxe), enemies,
             _doorFront, items, Texture(session.ObjectPictureIndices("knife", 8, 8, 0, 0, 0), 8, 8),
             Texture(session.ObjectPictureIndices("pickaxe", 8, 8, 0, 0, 0), 8, 8),
             Texture(session.ObjectPictureIndices("rotatingDoor", 16, 24, 0, 0, 0), 16, 24));
@@ -2706,7 +2708,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         }
         if (Pressed(MonoGameInput.Keys.F1))
         {
-            _help.Open(HelpPage.Howto);
+            _help.Open(HelpPage.GoalAndControls);
             return;
         }
         if (Pressed(MonoGameInput.Keys.Up) || Pressed(MonoGameInput.Keys.W) ||
@@ -2727,9 +2729,9 @@ internal sealed class RoomViewerGame : MonoGameGame
         // button. Bounds come from the same viewport the draw used.
         if (viewport.Width > 0 && viewport.Height > 0)
         {
-            var mx = (mouse.X - viewport.X) * NativeViewport.Width / viewport.Width;
-            var my = (mouse.Y - viewport.Y) * NativeViewport.Height / viewport.Height;
-            if (_systemMenu.Phase == SystemMenuPhase.Root)
+            var mx = (mouse.X - viewport.X) * ScreenWidth / viewport.Width;
+            var my = (mouse.Y - viewport.Y) * ScreenHeight / viewport.Height;
+            if (_systemMenu.Phase == SystemMenuPhase.Main)
                 for (var slot = 1; slot <= 3; slot++)
                 {
                     // A card's target is its rectangle grown 2 pixels on every side and 20 further
@@ -2751,7 +2753,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             var bounds = PauseMenuRenderer.ItemBounds(_systemMenu, context);
             var items = _systemMenu.Items(context);
             for (var i = 0; i < bounds.Length; i++)
-                if (items[i].Section != MenuSection.Slot || _systemMenu.Phase != SystemMenuPhase.Root)
+                if (items[i].Section != MenuSection.SaveState || _systemMenu.Phase != SystemMenuPhase.Main)
                     if (bounds[i].Contains(mx, my))
                     {
                         _systemMenu.Hover(i, mouseMoved, context);
@@ -2776,20 +2778,20 @@ internal sealed class RoomViewerGame : MonoGameGame
             Console.WriteLine($"[Pause] {action}");
         switch (action)
         {
-            case MenuAction.Help:
-                _help.Open(HelpPage.Howto);
+            case MenuAction.OpenHelp:
+                _help.Open(HelpPage.GoalAndControls);
                 break;
-            case MenuAction.Restart:
+            case MenuAction.RestartPyramid:
                 if (_session is not null && _entrySnapshot is { } snapshot)
                     RestoreRun(snapshot, "pyramid restart");
                 break;
-            case MenuAction.NewGame:
+            case MenuAction.RestartGame:
                 if (_session is null) break;
                 _session.EndPlayerLab();
                 ResetEntrySnapshot();
                 BeginStartingFromMenu();
                 break;
-            case MenuAction.SaveGame:
+            case MenuAction.SaveStateSlot:
                 // Savability is checked again, and the picture is the one captured when the menu
                 // opened.
                 if (_session is null || !CanSaveState) break;
@@ -2797,7 +2799,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                 RefreshSaveSlots();
                 ShowToast($"SAVED TO SLOT {_systemMenu.SelectedSaveSlot}");
                 break;
-            case MenuAction.LoadSlot:
+            case MenuAction.LoadSaveStateSlot:
                 if (_session is null) break;
                 SessionSaveState state;
                 // A missing or unreadable slot is logged, and the menu stays open.
@@ -2812,7 +2814,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                 ResetEntrySnapshot();
                 RestoreRun(state, $"slot {_systemMenu.SelectedSaveSlot}");
                 break;
-            case MenuAction.DeleteSave:
+            case MenuAction.DeleteSaveStateSlot:
                 if (_session is null) break;
                 _saveStates.Delete(_session.SourceSha1, _systemMenu.SelectedSaveSlot);
                 RefreshSaveSlots();
@@ -2862,24 +2864,24 @@ internal sealed class RoomViewerGame : MonoGameGame
                 ResetEntrySnapshot();
                 // An edition that is not cached yet goes through the startup
                 // dialog.
-                if (other.Availability != EditionAvailability.Cached)
+                if (other.Availability != EditionAvailability.Ready)
                     _inStartup = true;
                 ActivateEdition(other);
                 break;
-            case MenuAction.AreaEditor:
+            case MenuAction.OpenLevelEditor:
                 if (_session is null) break;
                 _audio?.Play(0, true);
                 _inStartup = false;
                 OpenEditor();
                 break;
-            case MenuAction.PlayCustomLevel:
+            case MenuAction.PlayCustomLevels:
                 if (_session is null) break;
                 _audio?.Play(0, true);
                 _inStartup = false;
                 OpenEditor();
                 _editorScreen!.OpenPlayBrowser();
                 break;
-            case MenuAction.LoadRom:
+            case MenuAction.OpenRomSetup:
                 _audio?.Play(0, true);
                 ResetEntrySnapshot();
                 // A new dialog for a fresh choice; the running session stays
@@ -2889,7 +2891,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                 _startupMenu?.ResetToNeedsRom();
                 Window.Title = "King's Valley I - ROM Setup";
                 break;
-            case MenuAction.Exit:
+            case MenuAction.Quit:
                 Exit();
                 break;
         }
@@ -2942,7 +2944,7 @@ internal sealed class RoomViewerGame : MonoGameGame
         if (_help.IsOpen || !PauseMenuRenderer.ShowsThumbnails(_systemMenu))
             return;
         // Grey 110 dims the thumbnails away from the main pause page.
-        var tint = _systemMenu.Phase == SystemMenuPhase.Root ? MonoGameColor.White : new MonoGameColor(110, 110, 110);
+        var tint = _systemMenu.Phase == SystemMenuPhase.Main ? MonoGameColor.White : new MonoGameColor(110, 110, 110);
         for (var slot = 1; slot <= 3; slot++)
         {
             var texture = _saveThumbnails[slot - 1];
