@@ -21,7 +21,7 @@ public sealed class RenderedAudio(short[] samples, int sampleRate, int channels)
     public IReadOnlyList<short> Samples => samples;
     public int SampleRate => sampleRate;
     public int Channels => channels;
-    public float Peak => samples.Length == 0 ? 0 : samples.Max(s => Math.Abs((int)s)) / 32768f;
+    public float Peak { get; } = samples.Length == 0 ? 0 : samples.Max(s => Math.Abs((int)s)) / 32768f;
 
     public byte[] ToPcmBytes()
     {
