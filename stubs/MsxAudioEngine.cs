@@ -1,7 +1,7 @@
 // Plain stand-in for the outside MSX library's playback (Garmetix.MsxAudio.Playback and
 // Garmetix.MsxAudio.MonoGame, also imported as Wagenheimer.MsxAudio.*): the sound chip and the
-// audio device are not rebuilt here. The engine keeps the song and sample state the game reads,
-// playing time advancing as frames are rendered, and renders silence; the player renders the
+// audio device are not rebuilt here. The engine keeps the song state the game reads, playing
+// time advancing as frames are rendered, and renders silence; the player renders the
 // frames that pass on the clock, with no device behind it.
 using System.Diagnostics;
 using Garmetix.MsxAudio.Mixing;
@@ -11,7 +11,6 @@ namespace Garmetix.MsxAudio.Playback
 {
     public sealed class MsxAudioEngine(MsxAudioLibrary library, AudioProfile profile, int sampleRate) : IDisposable
     {
-        private readonly Dictionary<string, long> _samples = [];
         private long _songLeft;
         private bool _loop;
 
@@ -34,19 +33,19 @@ namespace Garmetix.MsxAudio.Playback
             _songLeft = (long)(song.Seconds * sampleRate);
         }
 
-        public void PlaySample(string id) =>
-            _samples[id] = (long)((library.Find(id) ?? throw new ArgumentException("The audio package has no sample " + id, nameof(id))).Seconds * sampleRate);
+        public void PlaySample(string id)
+        {
+            if (library.Find(id) is null) throw new ArgumentException("The audio package has no sample " + id, nameof(id));
+        }
 
         public void StopSong() => CurrentSongId = null;
-        public void StopAllSamples() => _samples.Clear();
+        public void StopAllSamples() { }
 
         /// <summary>Fills frames stereo frames with silence and moves playing time on by them.</summary>
         public void Render(float[] interleaved, int frames)
         {
             Array.Clear(interleaved, 0, Math.Min(interleaved.Length, frames * 2));
             if (CurrentSongId is not null && !_loop && (_songLeft -= frames) <= 0) CurrentSongId = null;
-            foreach (var id in _samples.Keys.ToArray())
-                if ((_samples[id] -= frames) <= 0) _samples.Remove(id);
         }
 
         public void Dispose() { }

@@ -379,7 +379,7 @@ internal static class DemoInput
             return;
         // Each row becomes one step lasting as many ticks as were recorded.
         var steps = Recorded.Select<(string Held, int Frames), object>(row
-            => row.Held.Length == 0 ? new { frames = row.Frames }
+            => row.Held.Length == 0 ? new { wait = row.Frames }
                 : new { hold = row.Held.Split(','), frames = row.Frames });
         File.WriteAllText(RecordPath!, JsonSerializer.Serialize(steps, new JsonSerializerOptions { WriteIndented = true }));
         Console.WriteLine($"[Demo] recorded {_frame} frames of input to {RecordPath}");

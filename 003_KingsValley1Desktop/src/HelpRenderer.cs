@@ -67,8 +67,8 @@ internal static class HelpRenderer
         x += 30;
         foreach (var page in HelpBook.Pages)
         {
-            // The "| APP" divider goes just before the AppSettings tab and pushes later tabs 36 px
-            // right. It is drawn only if AppSettings appears in Pages.
+            // The "| APP" divider goes just before the RemakeAndRom tab and pushes later tabs 36 px
+            // right. It is drawn only if RemakeAndRom appears in Pages.
             if (page == HelpPage.RemakeAndRom)
             {
                 font.DrawString(batch, "| APP", x, 7, AppTint);

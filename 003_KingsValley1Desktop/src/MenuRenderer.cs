@@ -71,7 +71,7 @@ internal static class MenuRenderer
             _ => 114,
         };
         // Pulls the list up so the last 12 px row ends above the panel's bottom border. For
-        // example, Browse with 3 items gives 181 - 2 - 28 - 12 = 139, so rows start at 139 instead
+        // example, Guide with 3 items gives 181 - 2 - 28 - 12 = 139, so rows start at 139 instead
         // of 168.
         top = Math.Min(top, PanelBottom - 2 - (items.Count - 1) * rowH - 12);
         for (var i = 0; i < items.Count; i++)

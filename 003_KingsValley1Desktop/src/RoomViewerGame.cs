@@ -185,6 +185,8 @@ internal sealed class RoomViewerGame : MonoGameGame
         _autoExtractSource = autoExtractSource;
         _saveStates = new SaveStateStore(_cacheRoot);
         _evidence = evidence;
+        if (evidence is not null)
+            Directory.CreateDirectory(evidence);
         // Any of motionSmoke, stairSmoke or an item smoke name turns the motion recording on.
         _motionSmoke = motionSmoke | stairSmoke || itemSmoke != null;
         _itemSmoke = itemSmoke;

@@ -313,7 +313,9 @@ public sealed class RoomViewerSession
     }
 
     public byte[] KonamiLogoIndices()=>WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(_konamiVram,_konamiRegs);
-    public byte[] TitleScreenIndices()=>WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(_titleVram,_titleRegs);
+    // The cartridge extracts no still title: its intro stream ends on the title, so the last
+    // frame of that stream is its title screen.
+    public byte[] TitleScreenIndices()=>_titleVram is null && TitleIntro is { } intro ? StreamIndices(intro,intro.Frames.Count-1) : WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(_titleVram,_titleRegs);
     public byte[] TitleCursorIndices()
     {
         var vram=new byte[16384]; _titleVram.CopyTo(vram,0);
@@ -585,7 +587,7 @@ public sealed class RoomViewerSession
             // Sound 26 is queued and the wait is reset only on the step where the life cycle first
             // enters GameOver.
             if (LifeState==PlayerLifeState.GameOver&&beforeLife!=_life.Version){_sounds.Enqueue(26);_gameOverWait=GameOverWait;}
-            else if (LifeState == PlayerLifeState.GameOver && !IsExpanded && (_worldTick & 1) != 0 && _gameOverWait > 0 && --_gameOverWait == 0) GameOverFinished = true;
+            else if (LifeState == PlayerLifeState.GameOver && (_worldTick & 1) != 0 && _gameOverWait > 0 && --_gameOverWait == 0) GameOverFinished = true;
             return beforeLife != _life.Version;
         }
         if (GameComplete) return false;
