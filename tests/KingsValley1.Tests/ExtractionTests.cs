@@ -184,6 +184,7 @@ public class PresentationFileTests : IDisposable
         Assert.Equal((0, 1, 2), (loaded.MusicFrame, loaded.BonusFrame, loaded.Frames.Count));
         Assert.Equal([22], loaded.Events!.Sounds[1]);
         Assert.Equal(5, loaded.VramAt(1)[0x3fff]);
+        Assert.False(new EndingSequence(new EndingPresentation(new byte[0x4000], new byte[8], Frames(), 0, -1)).BonusAwarded);
         // A bonus frame before the music frame is refused.
         new EndingPresentation(new byte[0x4000], new byte[8], Frames(), 1, 0).Save(_dir);
         Assert.Throws<InvalidDataException>(() => EndingPresentation.Load(_dir, Sha1));
@@ -289,6 +290,16 @@ public class GameRuleTests
         items.ScoreLocked = true;
         items.AddScore(100);
         Assert.Equal(500, items.Score);
+    }
+
+    [Fact]
+    public void AKnifeBouncingAboveTheMapFallsBackAndLandsOnTheFloor()
+    {
+        var map = Floor();
+        var profile = new KnifeProfile(false, [-4, -4, -2, -1, 1, 2, 4, 4], [0x80, 0x81, 0x82, 0x83, 0x84]);
+        var knife = new KnifeFlight(map, profile, 40, 4, 0, 2, failedLaunch: true);
+        for (int tick = 0; tick < 400 && knife.Status != 1; tick++) knife.Step(tick);
+        Assert.Equal((1, 20, 0x30), (knife.Status, knife.Y / 8, map[20][knife.X / 8]));
     }
 
     [Fact]

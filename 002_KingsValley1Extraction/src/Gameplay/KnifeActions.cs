@@ -344,8 +344,9 @@ public sealed class KnifeFlight
             X += left ? -1 : 1; Y = (Y + _profile.BounceDeltas[Counter]) & 0xFF;
             var ground = Tile(X + 4, Y + 8);
             // 0x10 ground lands the knife, other obstacles restart the bounce; 0x41/0x42 are
-            // passed through.
-            if (Obstacle(ground) && ground != 0x41 && ground != 0x42)
+            // passed through. Y wrapped to 192–255 lies above the map, where nothing is ground, so
+            // the knife bounces on and falls back in.
+            if (Y < 192 && Obstacle(ground) && ground != 0x41 && ground != 0x42)
             {
                 if ((ground & 0xF0) == 0x10) { Land(); return; }
                 Counter = 0; Status = 7; return;
@@ -358,7 +359,7 @@ public sealed class KnifeFlight
         if (Status == 8)
         {
             Y &= ~3; var ground = Tile(X, ((Y / 8) + 1) * 8);
-            if (Obstacle(ground) && ground != 0x41 && ground != 0x42)
+            if (Y < 192 && Obstacle(ground) && ground != 0x41 && ground != 0x42)
             {
                 if ((ground & 0xF0) == 0x10) { Land(); return; }
                 Counter = 0; Status = 7; return;

@@ -258,8 +258,8 @@ public sealed class MummyActor
                     {
                         Control ^= 12;
                         Facing = Control >> 2 & 3;
-                        if ((Tile(X + 15, Y + 12) & 0xf0) != 0x10
-                            || (Tile(X + 16, Y - 4) & 0xf0) != 0x10) { if (CanJump()) StartJump(); }
+                        if (((Tile(X + 15, Y + 12) & 0xf0) != 0x10
+                            || (Tile(X + 16, Y - 4) & 0xf0) != 0x10) && CanJump()) StartJump();
                         else Vanish();
                         break;
                     }
@@ -391,7 +391,7 @@ public sealed class MummyActor
     /// </summary>
     private void Decide(int playerX, int playerY, int playerStatus, int interruptPage)
     {
-        Timer = 5; int turn = 0, jump = 0, bestDistance = 0, bestDanger = 0;
+        Timer = 5; int turn = 0, jump = 0, bestDistance = -1, bestDanger = -1;
         foreach (int primary in new[] { Control, Control ^ 12 })
         {
             int step = (primary & 4) != 0 ? -1 : 1;
@@ -428,7 +428,7 @@ public sealed class MummyActor
         {
             if ((Cell(current) & 0xf0) == 0x10)
             {
-                if ((interruptPage & 2) != 0 && turn != 0) Control = turn;
+                if ((interruptPage & 2) != 0 && turn != 0) { Control = turn; return; }
                 if (jump == 0) break; Control = jump; return;
             }
             current += (Control & 4) != 0 ? -1 : 1;

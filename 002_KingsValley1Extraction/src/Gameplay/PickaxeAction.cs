@@ -122,8 +122,7 @@ public sealed class PickaxeAction
                 if (Remaining != 18) HoleY = HoleY + 3 & 255;
                 // At 9 the hole has entered the lower tile; if that tile can't be dug, digging
                 // stops there.
-                if (Remaining == 9 && ((Tile(HoleX, HoleY) & 0xf0) != 0x10
-                    || (Tile(HoleX, HoleY) & 0x0f) is not (< 4 or 9)))
+                if (Remaining == 9 && !Diggable(Tile(HoleX, HoleY)))
                     Remaining = 0;
                 else
                 {

@@ -92,6 +92,7 @@ public sealed class EndingPresentation
                 int address=reader.ReadUInt16(),length=reader.ReadUInt16();
                 if(length==0||address+length>VramSize)throw new InvalidDataException("The native ending stream writes outside VRAM.");
                 list[i]=new EndingSpan(address,reader.ReadBytes(length));
+                if(list[i].Bytes.Length!=length)throw new InvalidDataException("The native ending stream is truncated.");
             }
             frames[index]=new EndingFrame(list,outputs);
         }
@@ -126,7 +127,7 @@ public sealed class EndingSequence
     /// Holds for exactly one step, e.g. MusicFrame 10 makes it true only at Calls 11.
     /// </summary>
     public bool MusicStarted=>Calls==data.MusicFrame+1;
-    public bool BonusAwarded=>Calls==data.BonusFrame+1;
+    public bool BonusAwarded=>data.BonusFrame>=0&&Calls==data.BonusFrame+1;
     /// <summary>
     /// Without events, the timer frame is MusicFrame+2, e.g. MusicFrame 10 makes it run from Calls
     /// 13.

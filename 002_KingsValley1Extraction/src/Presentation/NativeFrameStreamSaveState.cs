@@ -99,6 +99,8 @@ public sealed class NativeFrameStream
                 if (length == 0 || address + length > VramSize)
                     throw new InvalidDataException($"The native {stem} stream writes outside VRAM.");
                 spans[spanIndex] = new EndingSpan(address, stream.ReadBytes(length));
+                if (spans[spanIndex].Bytes.Length != length)
+                    throw new InvalidDataException($"The native {stem} stream is truncated.");
             }
             frames[frameIndex] = new EndingFrame(spans, saved);
         }

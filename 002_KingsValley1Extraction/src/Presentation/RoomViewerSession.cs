@@ -951,10 +951,10 @@ public sealed class RoomViewerSession
             int px=mummy.X-40,py=mummy.Y;
             // Anything outside the screen counts as solid. Inside, tiles whose high nibble is 16
             // or 80 count as solid.
-            bool Solid(int x,int y)=>x<0||x>=256||y<0||y>=192||(_items!.Map[y/8][x/8]&240) is 16 or 80;
+            bool Solid(int x,int y)=>x<Room*256||x>=Room*256+256||y<0||y>=192||(_items!.Map[y/8][x/8]&240) is 16 or 80;
             // The player is placed 40 pixels left of the mummy at the same height. The spot needs
             // clear space at head and body and solid ground under at least one foot.
-            if(px>=8&&py>=8&&py<=168&&!Solid(px+4,py)&&!Solid(px+10,py+8)&&(Solid(px+6,py+17)||Solid(px+10,py+17)))
+            if(px>=Room*256+8&&py>=8&&py<=168&&!Solid(px+4,py)&&!Solid(px+10,py+8)&&(Solid(px+6,py+17)||Solid(px+10,py+17)))
             {
                 Player=CreatePlayer(px,py);return true;
             }
