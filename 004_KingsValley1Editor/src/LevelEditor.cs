@@ -440,6 +440,7 @@ public sealed class LevelEditor
         ClearSelection();
         // Add appends, so the new object is the last index.
         SelectedObject = Level.Objects.Length - 1;
+        _dragFrom = (cellX, cellY);
     }
 
     private void PickUp(int cellX, int cellY, int? objectIndex = null, int? doorSlot = null)
@@ -473,6 +474,7 @@ public sealed class LevelEditor
         Level = Level with { Doors = Level.Doors.Add(placed) };
         ClearSelection();
         SelectedDoor = slot;
+        _dragFrom = (cellX, cellY);
     }
 
     private void Select(int cellX, int cellY)

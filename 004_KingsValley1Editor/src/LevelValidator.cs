@@ -110,17 +110,18 @@ public static class LevelValidator
     {
         if (TryAssemble(level)) return;
 
-        // The level minus its stairs is tried with each stair added back alone. The first stair
-        // that breaks assembly is reported.
+        // When the level minus its stairs assembles, it is tried with each stair added back
+        // alone. The first stair that breaks assembly is reported.
         var without = level with { Objects = level.Objects
             .Where(o => o.Kind != "stair").ToArray().ToImmutableArray() };
-        foreach (var stair in level.Objects.Where(o => o.Kind == "stair"))
-            if (!TryAssemble(without with { Objects = without.Objects.Add(stair) }))
-            {
-                issues.Add(new(IssueSeverity.Error, "A stair never reaches a floor.",
-                    stair.Room, stair.CellX, stair.CellY));
-                return;
-            }
+        if (TryAssemble(without))
+            foreach (var stair in level.Objects.Where(o => o.Kind == "stair"))
+                if (!TryAssemble(without with { Objects = without.Objects.Add(stair) }))
+                {
+                    issues.Add(new(IssueSeverity.Error, "A stair never reaches a floor.",
+                        stair.Room, stair.CellX, stair.CellY));
+                    return;
+                }
         // Each non-stair object is assembled alone. The first one that fails is reported.
         foreach (var o in without.Objects)
             if (!TryAssemble(level with { Objects = ImmutableArray.Create(o) }))

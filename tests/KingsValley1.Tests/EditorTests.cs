@@ -36,7 +36,7 @@ public class EditorTests : IDisposable
         Assert.Equal(0, editor.Level.Terrain[20, 15]);
 
         editor.Tool = EditorTool.Place;
-        editor.PointerDown(10, 20); editor.PointerUp();
+        editor.PointerDown(9, 20); editor.PointerMove(10, 20); editor.PointerUp();
         var gem = Assert.Single(editor.Level.Objects);
         Assert.Equal(("gem", 80, 160), (gem.Kind, gem.X, gem.Y));
 
@@ -154,6 +154,8 @@ public class EditorTests : IDisposable
         Assert.Contains("A gem lies outside the level.", Errors(WithGem(playable, 300, 160)));
         Assert.Contains("Tile 30 cannot be drawn by this edition.", Errors(playable with { Terrain = playable.Terrain.With(4, 4, 0x30) }));
         Assert.Contains("A stair never reaches a floor.", Errors(playable with { Objects = [new LevelObject("stair", 0, 80, 0, 1)] }));
+        var stairAndStrayGem = Errors(WithGem(playable with { Objects = [new LevelObject("stair", 0, 80, 160, 1)] }, 40, 0));
+        Assert.Equal(["A gem extends outside the map."], stairAndStrayGem);
         Assert.Contains(LevelValidator.Validate(Blank(), Context), i => i.Message.StartsWith("No gems"));
     }
 
