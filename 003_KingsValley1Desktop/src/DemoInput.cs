@@ -90,7 +90,7 @@ internal static class DemoInput
         _keys = [];
         // Instant steps run back to back in one tick, up to MaxInstantSteps. A step that takes
         // time ends the loop once it completes, so at most one timed step finishes per tick.
-        for (int guard = 0; guard < MaxInstantSteps && _index < _steps.Count; guard++)
+        for (int guard = 0; guard < MaxInstantSteps && _index < _steps.Count && !Finished; guard++)
         {
             // Logs each step once when it starts, not on every tick it keeps running.
             if (!_announced)

@@ -424,6 +424,8 @@ internal sealed class LevelEditorScreen : IDisposable
             // while they belong to this same object.
             _issues = WithHints(LevelValidator.Validate(_editor.Level, _context));
             _validated = _editor.Level;
+            // The issue marker belongs to the level it was jumped in.
+            _flash = null;
         }
     }
 
@@ -1008,6 +1010,7 @@ internal sealed class LevelEditorScreen : IDisposable
             picture?.Dispose();
         }
 
+        ClearSharpPictures();
         ReleaseMapRooms();
     }
 

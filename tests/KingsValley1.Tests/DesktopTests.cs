@@ -88,6 +88,17 @@ public class DesktopTests
     }
 
     [Fact]
+    public void ARecordingSavesIdleTicksAsWaitSteps()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("kv1-record-").FullName, "recorded.json");
+        Environment.SetEnvironmentVariable("KV1_RECORD_INPUT", path);
+        DemoInput.Tick(); DemoInput.Tick();
+        DemoInput.SaveRecording();
+        var step = Assert.Single(System.Text.Json.JsonDocument.Parse(File.ReadAllText(path)).RootElement.EnumerateArray());
+        Assert.Equal(2, step.GetProperty("wait").GetInt32());
+    }
+
+    [Fact]
     public void TheSaveStateRowIsTheChosenCardAndEachCardHoldsItsThumbnail()
     {
         var context = Context(true);
