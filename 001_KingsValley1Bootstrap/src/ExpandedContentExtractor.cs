@@ -87,9 +87,9 @@ public static class ExpandedContentExtractor
                 results.Add(new { Pyramid = stageIndex + 1, room, MapDifferences = terrainDifferences, PixelDifferences = differences, backdrop = registers[7] });
             }
         }
-        // Hashes every file in Rooms, including the first-room sprite dumps, before
-        // room-audit.json is written.
-        var roomFiles = Directory.GetFiles(rooms).Select(path => new { File = Path.GetFileName(path), Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))) }).ToArray();
+        // Hashes every file in Rooms, including the first-room sprite dumps, but not a
+        // room-audit.json from an earlier run.
+        var roomFiles = Directory.GetFiles(rooms).Where(path => Path.GetFileName(path) != "room-audit.json").Select(path => new { File = Path.GetFileName(path), Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))) }).ToArray();
         File.WriteAllText(Path.Combine(rooms, "room-audit.json"), JsonSerializer.Serialize(new { SourceSha1 = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090", Passed = failures == 0, Results = results, Files = roomFiles }, new JsonSerializerOptions { WriteIndented = true }));
         string presentation = Path.Combine(output, "Presentation");
         Directory.CreateDirectory(presentation);

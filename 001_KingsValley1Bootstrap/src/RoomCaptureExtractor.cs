@@ -101,13 +101,13 @@ public static class RoomCaptureExtractor
                 results.Add(new{Pyramid=pyramid+1,room=page,platformCells,roomCells,MapDifferences=platformCells+roomCells,PixelDifferences=differences,examples});
             }
         }
-        // The file list covers whatever the output directory holds at this point, in sorted order.
-        // The audit itself is not yet in it.
+        // The file list covers whatever the output directory holds at this point, in sorted order,
+        // but not a room-audit.json from an earlier run.
         File.WriteAllText(Path.Combine(output,"room-audit.json"),JsonSerializer.Serialize(new
         {
             SourceSha1=inventory.SourceSha1,imageSha256=Convert.ToHexString(SHA256.HashData(image)),Passed=failures==0,
             roomRenderer=render,stageSetup=setupAddress,tileTableReader=tileUpdateAddress,scrollWriter=backgroundAddress,
-            Files=Directory.EnumerateFiles(output).Order().Select(path=>new
+            Files=Directory.EnumerateFiles(output).Where(path=>Path.GetFileName(path)!="room-audit.json").Order().Select(path=>new
             {File=Path.GetFileName(path),Sha256=Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)))}).ToArray(),
             scope="Static native-setup map and SCREEN 2 background comparison inside MiniMsx. Includes native grounded-knife initialization. Actors, exit animation and independent reference validation remain separate.",
             warnings=msx.Warnings,Results=results
