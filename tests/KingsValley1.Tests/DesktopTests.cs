@@ -96,6 +96,7 @@ public class DesktopTests
         DemoInput.SaveRecording();
         var step = Assert.Single(System.Text.Json.JsonDocument.Parse(File.ReadAllText(path)).RootElement.EnumerateArray());
         Assert.Equal(2, step.GetProperty("wait").GetInt32());
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 
     [Fact]
