@@ -80,7 +80,7 @@ public sealed class ExitDoor(NativeDoor door,ExitDoorProfile profile,bool comple
             case 2:
                 // The lever counts only when playerStatus is 1 and the player is in the door's
                 // room, tested against a box 16 left and 8 above the door.
-                if(playerStatus==1&&room==at.Room&&profile.Lever.Touches(playerX,playerY,at.X-16,at.Y-8))
+                if(playerStatus==PlayerStatus.Jumping&&room==at.Room&&profile.Lever.Touches(playerX,playerY,at.X-16,at.Y-8))
                 {
                     Status=0x31;Frame=0;TimerReset=20;
                 }

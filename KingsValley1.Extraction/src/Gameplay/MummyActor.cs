@@ -13,7 +13,7 @@ public sealed class MummyActor
     private const int StatusFall = 2;
     private const int StatusStair = 3;
     private const int DelayAppear = 4;
-    private const int StatusMystery = 5;
+    private const int StatusAppearing = 5;
     private const int StatusDying = 6;
     private const int StatusDoubt = 7;
     private const int StatusDone = 8;
@@ -227,9 +227,9 @@ public sealed class MummyActor
             case DelayAppear:
                 // Counts only on even ticks, so 16 means 32 ticks; returning early keeps the
                 // guardian hidden.
-                if ((tick & 1) == 0 && (Timer = Timer - 1 & 0xff) == 0) { Status = StatusMystery; Timer = 0x82; }
+                if ((tick & 1) == 0 && (Timer = Timer - 1 & 0xff) == 0) { Status = StatusAppearing; Timer = 0x82; }
                 return;
-            case StatusMystery:
+            case StatusAppearing:
                 // 0x82 ticks of appearing, alternating frames 8 and 9 every 32 ticks and settling
                 // on frame 2 for the last six.
                 Control = 8; if ((Timer = Timer - 1 & 0xff) == 0) { Status = StatusWalk; Frame = 2; }

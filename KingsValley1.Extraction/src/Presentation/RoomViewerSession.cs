@@ -1,7 +1,7 @@
 using KingsValley1.Extraction.Gameplay;
 using KingsValley1.Extraction.Rooms;
 using KingsValley1.Extraction.Stages;
-using WagenheimerMsxGraphicsVideoTms9918 = global::Garmetix.MsxGraphics.Video;
+using Garmetix.MsxGraphics.Video;
 
 namespace KingsValley1.Extraction.Presentation;
 
@@ -90,7 +90,7 @@ public sealed class RoomViewerSession
     /// wrapped to a byte, the same offset PlayerPoseIndices uses for facing 1. For example, 200
     /// pairs with 40.
     /// </summary>
-    public IEnumerable<(int Pattern, int Color)> MummyPoses => _mummy.Types.Select(t => t & 15).Distinct().SelectMany(color => _mummy.Frames.SelectMany(pattern => new[] { ((int)pattern, color), (pattern + 96 & 255, color) })).Distinct();
+    public IEnumerable<(int Pattern, int Color)> MummyPoses => _mummy.Types.Select(t => t & 15).Distinct().SelectMany(color => _mummy.Frames.SelectMany(pattern => new[] { (pattern, color), (pattern + 96 & 255, color) })).Distinct();
     private readonly List<(int Object, KnifeFlight Flight)> _knives = [];
     public IEnumerable<KnifeFlight> Knives => _knives.Select(k => k.Flight);
     private readonly Dictionary<HeldTool, byte[]> _poseBanks = [];
@@ -159,7 +159,7 @@ public sealed class RoomViewerSession
     public IReadOnlyList<int> TerrainTiles => _originalInventory.Stages.SelectMany(s => s.Terrain.SelectMany(row => row)).Distinct().Order().ToArray();
     public IReadOnlySet<int> DrawableTiles => _tiles.Keys.ToHashSet();
     public int MaxMummies => _originalInventory.Stages.Max(s => s.Objects.Count(o => o.Kind == "mummy"));
-    public (int Pattern, int Color) MummyEditorPose(int type) => ((int)_mummy.Frames[0], _mummy.Types[Math.Clamp(type, 0, _mummy.Types.Length - 1)] & 15);
+    public (int Pattern, int Color) MummyEditorPose(int type) => (_mummy.Frames[0], _mummy.Types[Math.Clamp(type, 0, _mummy.Types.Length - 1)] & 15);
 
     public void UseCustomStage(int pyramid, NativeStage stage)
     {
@@ -229,7 +229,7 @@ public sealed class RoomViewerSession
         var stem=CaptureStem(templatePyramid,room);
         var vram=_capture.Read(stem+".vram.bin"); var regs=_capture.Read(stem+".registers.bin");
         var map=NativeRoomAssembler.Assemble(stage).Compose();
-        return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(NativeRoomRenderer.BuildVram(vram,regs,map,room,_tiles),regs,true);
+        return Tms9918.DecodeScreen2(NativeRoomRenderer.BuildVram(vram,regs,map,room,_tiles),regs,true);
     }
     public byte[]? ObjectPictureIndices(string kind,int width,int height,int dx=0,int dy=0,int skip=0)
     {
@@ -262,7 +262,7 @@ public sealed class RoomViewerSession
         // The whole 24 × 96 map is filled with one tile id. The 8×8 crop at pixel (8, 8) is the
         // tile drawn at row 1, column 1.
         var map=Enumerable.Range(0,24).Select(_=>Enumerable.Repeat(mapId,96).ToArray()).ToArray();
-        var screen=WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(
+        var screen=Tms9918.DecodeScreen2(
             NativeRoomRenderer.BuildVram(vram,regs,map,0,_tiles),regs,true);
         var tile=new byte[64]; for (int y=0;y<8;y++) Array.Copy(screen,(8+y)*256+8,tile,y*8,8);
         return tile;
@@ -312,17 +312,17 @@ public sealed class RoomViewerSession
         }
     }
 
-    public byte[] KonamiLogoIndices()=>WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(_konamiVram,_konamiRegs);
+    public byte[] KonamiLogoIndices()=>Tms9918.DecodeScreen2(_konamiVram,_konamiRegs);
     // The cartridge extracts no still title: its intro stream ends on the title, so the last
     // frame of that stream is its title screen.
-    public byte[] TitleScreenIndices()=>_titleVram is null && TitleIntro is { } intro ? StreamIndices(intro,intro.Frames.Count-1) : WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(_titleVram,_titleRegs);
+    public byte[] TitleScreenIndices()=>_titleVram is null && TitleIntro is { } intro ? StreamIndices(intro,intro.Frames.Count-1) : Tms9918.DecodeScreen2(_titleVram,_titleRegs);
     public byte[] TitleCursorIndices()
     {
         var vram=new byte[16384]; _titleVram.CopyTo(vram,0);
         // The 768-entry name table (32 × 24) is cleared, leaving only the two tiles at the top
         // left. It is decoded without sprites and cropped to 16×8 pixels.
         var table=(_titleRegs[2]&15)<<10; Array.Clear(vram,table,768); vram[table]=0x6e; vram[table+1]=0x6f;
-        var composite=WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(vram,_titleRegs,false);
+        var composite=Tms9918.DecodeScreen2(vram,_titleRegs,false);
         var crop=new byte[128]; for (int row=0;row<8;row++) Array.Copy(composite,row*256,crop,row*16,16);
         return crop;
     }
@@ -332,7 +332,7 @@ public sealed class RoomViewerSession
         var page=_mapPresentation.Page(_worldMap?.BackgroundPage ?? 0);
         // A sprite Y of 255 draws on the first scanline, so the sprite falls inside the 16×16
         // region at (0, 0).
-        return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeSpriteRegion(page.Vram,page.Registers,[255,0,(byte)pattern,(byte)color],0,0,16,16);
+        return Tms9918.DecodeSpriteRegion(page.Vram,page.Registers,[255,0,(byte)pattern,(byte)color],0,0,16,16);
     }
 
     public byte[] BackgroundIndices()
@@ -348,8 +348,8 @@ public sealed class RoomViewerSession
                 var table=(endingRegs[2]&15)<<10;
                 for (int y=0;y<24;y++) Array.Clear(ev,table+y*32,WipeColumns);
             }
-            var screen=WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(ev,endingRegs);
-            var sprites=WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeSprites(ev,endingRegs);
+            var screen=Tms9918.DecodeScreen2(ev,endingRegs);
+            var sprites=Tms9918.DecodeSprites(ev,endingRegs);
             // Sprite index 0 is transparent; any other value covers the background.
             for (int i=0;i<screen.Length;i++) if (sprites[i]!=0) screen[i]=sprites[i];
             return screen;
@@ -368,7 +368,7 @@ public sealed class RoomViewerSession
                 var table=(mapRegs[2]&15)<<10;
                 for (int y=0;y<24;y++) Array.Clear(mapVram,table+y*32,_worldMap.WipeColumns);
             }
-            return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(mapVram,mapRegs);
+            return Tms9918.DecodeScreen2(mapVram,mapRegs);
         }
         var stem = CaptureStem(Pyramid, Room);
         var vram = _capture.Read(stem + ".vram.bin");
@@ -422,7 +422,7 @@ public sealed class RoomViewerSession
                 if (col is >=0 and <32) vram[((regs[2]&15)<<10)+t.Key.Y*32+col]=t.Value;
             }
         if (Player != null) _animation.Apply(vram, regs, _animationTick);
-        return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(vram, regs);
+        return Tms9918.DecodeScreen2(vram, regs);
     }
     public byte[] ViewNameRows(int? firstColumn = null) {
         var stem=CaptureStem(Pyramid,Room);
@@ -463,7 +463,7 @@ public sealed class RoomViewerSession
         for (int line=0;line<lines.Length;line++)
             for (int i=0;i<Math.Min(30,lines[line].Length);i++)
                 vram[table+(line+1)*32+i+1]=(byte)(lines[line][i]-32);
-        return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(vram,regs);
+        return Tms9918.DecodeScreen2(vram,regs);
     }
 
     private PlayerMotion CreatePlayer(int x,int y)
@@ -516,8 +516,8 @@ public sealed class RoomViewerSession
     public byte[] StreamIndices(NativeFrameStream stream,int frame)
     {
         var vram=stream.VramAt(frame); var regs=stream.RegistersAt(frame);
-        var screen=WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeScreen2(vram,regs);
-        var sprites=WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeSprites(vram,regs);
+        var screen=Tms9918.DecodeScreen2(vram,regs);
+        var sprites=Tms9918.DecodeSprites(vram,regs);
         for (int i=0;i<screen.Length;i++) if (sprites[i]!=0) screen[i]=sprites[i];
         return screen;
     }
@@ -545,7 +545,7 @@ public sealed class RoomViewerSession
     /// from the last pyramid's door that leads to pyramid 1. Incrementing Loop raises mummy types
     /// on the cartridge (see InitializeItems).
     /// </summary>
-    private void StartNextLoop(){var score=Score;int t=_worldTick;var enteredSide=_inventory.Stages[Pyramid].Doors.FirstOrDefault(d=>d.Exists&&d.DestinationPyramid==1)?.Direction;_ending=null;Loop++;_completedPyramids.Clear();ChangePyramid(-Pyramid);InitializeItems();_items!.RestoreScore(score);_extraLife.RestoreScore(score);int? entry=enteredSide switch{1=>0,2=>1,4=>2,8=>3,_=>(int?)null};
+    private void StartNextLoop(){var score=Score;int t=_worldTick;var enteredSide=_inventory.Stages[Pyramid].Doors.FirstOrDefault(d=>d.Exists&&d.DestinationPyramid==1)?.Direction;_ending=null;Loop++;_completedPyramids.Clear();ChangePyramid(-Pyramid);InitializeItems();_items!.RestoreScore(score);_extraLife.RestoreScore(score);int? entry=enteredSide switch{1=>0,2=>1,4=>2,8=>3,_=>null};
       // If no door leads to pyramid 1, or its slot has no exit here, the first exit is used. This
       // throws if the stage has no exits.
       if (entry==null||_exits.All(d=>d.Door.Slot!=entry)) entry=_exits[0].Door.Slot;
@@ -614,7 +614,7 @@ public sealed class RoomViewerSession
         Player.Step(input & 31, _items.Held, _worldTick);
         // Jump control is latched from the input on the frame the posture goes 0→1. While the
         // posture is 3 it follows the stair direction.
-        if (beforePosture==0&&Player.Status==1) _playerJumpControl=input&31;
+        if (beforePosture==PlayerStatus.Idle&&Player.Status==PlayerStatus.Jumping) _playerJumpControl=input&31;
         else if (Player.Status==3) _playerJumpControl=Player.StairDirection;
         // Thrown knives stay sorted by inventory object index. A throw with no held knife index is
         // treated as corrupt state.
@@ -829,7 +829,7 @@ public sealed class RoomViewerSession
         // Register 1 = 2 selects 16×16 sprites. Register 5 = 0 puts the attribute table at address
         // 0. Register 6 = 3 puts the pattern table at 3 × 2048 = 6144, which is why the patterns
         // are copied to 6144.
-        return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeSpriteRegion(sprites,new byte[]{0,2,0,0,0,0,3,0},sat,0,0,16,32);
+        return Tms9918.DecodeSpriteRegion(sprites,new byte[]{0,2,0,0,0,0,3,0},sat,0,0,16,32);
     }
 
     private void RestartAttempt()
@@ -924,7 +924,7 @@ public sealed class RoomViewerSession
         poseBank.CopyTo(sprites,6144);
         byte pattern=(byte)(_motion.PosePatterns[frame]+(facing==1?96:0));
         byte[] shown={255,0,pattern,sat[19],255,0,(byte)(pattern+4),sat[23]};
-        return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeSpriteRegion(sprites,new byte[]{0,2,0,0,0,0,3,0},shown,0,0,16,16);
+        return Tms9918.DecodeSpriteRegion(sprites,new byte[]{0,2,0,0,0,0,3,0},shown,0,0,16,16);
     }
 
     public byte[] KnifePoseIndices(int pattern)
@@ -932,7 +932,7 @@ public sealed class RoomViewerSession
         if (pattern is not (0xf0 or 0xf4 or 0xf8 or 0xfc)) throw new InvalidDataException("Invalid native knife sprite pattern.");
         var sprites=new byte[16384];
         _capture.Read("first-room-native-sprite-patterns.bin").CopyTo(sprites,6144);
-        return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeSpriteRegion(sprites,new byte[]{0,2,0,0,0,0,3,0},[255,0,(byte)pattern,15],0,0,16,16);
+        return Tms9918.DecodeSpriteRegion(sprites,new byte[]{0,2,0,0,0,0,3,0},[255,0,(byte)pattern,15],0,0,16,16);
     }
 
     public byte[] MummyPoseIndices(int pattern,int color)
@@ -940,7 +940,7 @@ public sealed class RoomViewerSession
         if (pattern is < 0 or > 255 || color is < 1 or > 15) throw new InvalidDataException("Invalid native mummy sprite.");
         var sprites=new byte[16384];
         _capture.Read("first-room-native-sprite-patterns.bin").CopyTo(sprites,6144);
-        return WagenheimerMsxGraphicsVideoTms9918.Tms9918.DecodeSpriteRegion(sprites,new byte[]{0,2,0,0,0,0,3,0},[255,0,(byte)pattern,(byte)color],0,0,16,16);
+        return Tms9918.DecodeSpriteRegion(sprites,new byte[]{0,2,0,0,0,0,3,0},[255,0,(byte)pattern,(byte)color],0,0,16,16);
     }
 
     public bool PrepareCombatShot()

@@ -54,7 +54,7 @@ public sealed class TrapWallAction(NativeObject source,TrapWallRules rules=TrapW
             State=2;map[row][col]=encountered==20?20:19;return true;
         }
         map[row][col]=(Y&7)==0?26:25;
-        if(playerStatus==0)foreach(int cx in new[]{playerX+5,playerX+11})
+        if(playerStatus==PlayerStatus.Idle)foreach(int cx in new[]{playerX+5,playerX+11})
             {int pr=playerY/8,pc=cx/8;if(cx>=0&&cx<768&&playerY>=0&&playerY<192&&(map[pr][pc]==25||map[pr][pc]==26))KilledPlayer=true;}
         return true;
     }
