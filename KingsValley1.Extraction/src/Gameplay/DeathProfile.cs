@@ -64,20 +64,20 @@ public sealed record DeathProfile(
         }
         // The first three hashes share one layout. The fourth reads its contact bytes and tone
         // stream at other addresses.
-        var sharedLayout = identity is
+        var revised = identity is
             "dda0d1bf4da8b159d08add8b7f4dc75da3e6e242" or
             "43dc3911b9a336bb7b17bdbe6e48464e01f2c425" or
             "a4383f789482a9e868a9f136aa722129673c2a81";
         // Addresses are shifted down by 0x4000 to index the image, so 0x5CF6 becomes offset
         // 0x1CF6. The four bytes go to PickupRules in order.
         var rules = image.AsSpan(
-            (sharedLayout ? 0x5CF6 : 0x5CD2) - 0x4000,
+            (revised ? 0x5CF6 : 0x5CD2) - 0x4000,
             4);
         return new(
             image[0x323],
             new(
                 new(rules[0], rules[1], rules[2], rules[3])),
-            ReadToneDuration(image.AsSpan((sharedLayout ? 0x7DCE : 0x7DCF) - 0x4000)),
+            ReadToneDuration(image.AsSpan((revised ? 0x7DCE : 0x7DCF) - 0x4000)),
             image.AsSpan(0x7F4, 9).ToArray());
     }
 

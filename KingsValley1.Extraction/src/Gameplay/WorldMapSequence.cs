@@ -29,7 +29,7 @@ public sealed record WorldMapProfile(
     public static WorldMapProfile FromCartridge(byte[] image)
     {
         string? sha = CartridgeInspector.Inspect(image).Sha1;
-        bool otherLayout = sha == "bbbb29b2b4e627e874107faed8445843380b0414";
+        bool firstCartridge = sha == "bbbb29b2b4e627e874107faed8445843380b0414";
         if (image.Length != 0x4000 ||
             sha is not ("dda0d1bf4da8b159d08add8b7f4dc75da3e6e242" or
                 "43dc3911b9a336bb7b17bdbe6e48464e01f2c425" or
@@ -41,7 +41,7 @@ public sealed record WorldMapProfile(
         }
         // The last accepted hash keeps its records 11 bytes lower; nodes follow the 8 colour
         // bytes, and arrow offsets follow the 15 two-byte nodes.
-        int records = otherLayout ? 0x7a40 : 0x7a4b;
+        int records = firstCartridge ? 0x7a40 : 0x7a4b;
         int nodes = records + 8;
         int offsets = nodes + 30;
         // The record address is embedded little-endian in the pattern, so a match also confirms
