@@ -57,18 +57,18 @@ public static class ExpandedAudioExtractor
 
             var captured = m.BuildVgm(name, calls * m.SamplesPerFrame)!;
             var loopedVgm = captured;
-            if (cycleLoop is { } cycleLoop2)
+            if (cycleLoop is { } cycle)
             {
                 // Event times are relative to each window, so one period must equal the next
                 // exactly. An empty period is rejected.
-                var onePeriod = Period(captured, cycleLoop2.StartSample, cycleLoop2.DurationSamples);
-                var secondEvents = Period(captured, cycleLoop2.StartSample + cycleLoop2.DurationSamples, cycleLoop2.DurationSamples);
+                var onePeriod = Period(captured, cycle.StartSample, cycle.DurationSamples);
+                var secondEvents = Period(captured, cycle.StartSample + cycle.DurationSamples, cycle.DurationSamples);
                 if (onePeriod.Length == 0 || !onePeriod.SequenceEqual(secondEvents))
                     throw new InvalidDataException("Expanded audio cycle did not repeat identical PSG events.");
                 // Keeps audio only up to the end of the first period, which becomes the loop body.
-                loopedVgm = VgmFile.FromEvents(captured.Events.Where(e => e.Sample < cycleLoop2.StartSample + cycleLoop2.DurationSamples), cycleLoop2.StartSample + cycleLoop2.DurationSamples, captured.AyClock, name);
+                loopedVgm = VgmFile.FromEvents(captured.Events.Where(e => e.Sample < cycle.StartSample + cycle.DurationSamples), cycle.StartSample + cycle.DurationSamples, captured.AyClock, name);
                 // Sample counts are at 44100 Hz, so 44100 samples are 1.0 s.
-                loopedVgm.SetLoop(cycleLoop2.StartSample / 44100.0, cycleLoop2.DurationSamples / 44100.0);
+                loopedVgm.SetLoop(cycle.StartSample / 44100.0, cycle.DurationSamples / 44100.0);
             }
             // The render is used only to reject silence.
             var render = MsxSoundRenderer.Render(loopedVgm, new() { Oversample = 1 }, 8000, 0, 0);

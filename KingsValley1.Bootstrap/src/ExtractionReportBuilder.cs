@@ -72,9 +72,9 @@ public static class ExtractionReportBuilder {
 
     static void CollectPictures(string root, ExtractionReportDocument report) {
         foreach (var (folder, subject) in new[] { ("Presentation", "Screens"), ("Rooms", "Rooms") }) {
-            var base_ = Path.Combine(root, folder);
-            if (!Directory.Exists(base_)) continue;
-            foreach (var vram in Directory.EnumerateFiles(base_, "*.vram.bin").Order(StringComparer.Ordinal)) {
+            var folderPath = Path.Combine(root, folder);
+            if (!Directory.Exists(folderPath)) continue;
+            foreach (var vram in Directory.EnumerateFiles(folderPath, "*.vram.bin").Order(StringComparer.Ordinal)) {
                 var name = Path.GetFileName(vram)[..^".vram.bin".Length];
                 // Files ending in "-clean" are room backgrounds without items. Only the full
                 // snapshots are previewed.
@@ -82,7 +82,7 @@ public static class ExtractionReportBuilder {
                 try {
                     // A missing registers file throws an IOException, so the snapshot becomes a
                     // notice rather than a preview.
-                    var registers = File.ReadAllBytes(Path.Combine(base_, name + ".registers.bin"));
+                    var registers = File.ReadAllBytes(Path.Combine(folderPath, name + ".registers.bin"));
                     var indexes = Tms9918.DecodeScreen2(File.ReadAllBytes(vram), registers, true);
                     report.Pictures.Add(new(name, subject, 256, 192, Convert.ToBase64String(Packed4Bpp.Pack(indexes)), OpaquePaletteRgba));
                 } catch (Exception ex) when (ex is IOException or ArgumentException or InvalidDataException) {

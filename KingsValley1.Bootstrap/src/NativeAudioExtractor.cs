@@ -54,12 +54,12 @@ public static class NativeAudioExtractor
             {
                 // This one hash uses different sound-call and player addresses from the other
                 // supported dumps.
-                var bank1Bank = sha1 == "bbbb29b2b4e627e874107faed8445843380b0414";
+                var firstCartridge = sha1 == "bbbb29b2b4e627e874107faed8445843380b0414";
                 var isolatedProfile = new RomExtractionProfile
                 {
                     Name = "King's Valley native PSG", GameId = "kings-valley-1", Variant = "msx1", ProfileId = "kv1-native-psg", ProfileVersion = ProfileVersion,
                     RomSha1 = [sha1], RomType = "linear", BootCartridge = false, BlockGameSoundCalls = false,
-                    SoundCallAddress = bank1Bank ? 0x7A9E : 0x7AA9, PlayerAddress = bank1Bank ? 0x7B37 : 0x7B36,
+                    SoundCallAddress = firstCartridge ? 0x7A9E : 0x7AA9, PlayerAddress = firstCartridge ? 0x7B37 : 0x7B36,
                     StopId = 32, ResetAddresses = [0xE012, 0xE020, 0xE02E],
                     IdMask = mask, Ids = [.. ids], RequiredIds = [.. ids],
                     MusicIds = [11, 13, 15, 17, 20, 23, 26, 29], OneShotMusicIds = [23, 29],

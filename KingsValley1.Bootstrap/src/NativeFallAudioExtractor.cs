@@ -55,9 +55,9 @@ public static class NativeFallAudioExtractor
 
         // One supported digest uses its own pair of driver entry points. The other three share
         // 0x7AA9 and 0x7B36.
-        bool eu = sha1 == "bbbb29b2b4e627e874107faed8445843380b0414";
-        ushort update = eu ? (ushort)0x7A9E : (ushort)0x7AA9;
-        ushort finish = eu ? (ushort)0x7B37 : (ushort)0x7B36;
+        bool firstCartridge = sha1 == "bbbb29b2b4e627e874107faed8445843380b0414";
+        ushort update = firstCartridge ? (ushort)0x7A9E : (ushort)0x7AA9;
+        ushort finish = firstCartridge ? (ushort)0x7B37 : (ushort)0x7B36;
         MiniMsx machine = new(rom, RomMapper.Konami, null)
         {
             CapturePsg = true, CaptureScc = false, RefreshRate = 60.0

@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Compression;
+using KingsValley1.Extraction.Disks;
 
 namespace KingsValley1.Bootstrap;
 
@@ -24,7 +25,7 @@ public static class RomSelection
         List<byte[]> candidates = [];
         // Only entries whose uncompressed size is 16 KiB or 737,280 bytes are read. No other entry
         // is copied into memory.
-        foreach (ZipArchiveEntry entry in archive.Entries.Where(e => e.Length is 16 * 1024 or 737280))
+        foreach (ZipArchiveEntry entry in archive.Entries.Where(e => e.Length is 16 * 1024 or ExpandedDisk.Size))
         {
             using Stream stream = entry.Open();
             using MemoryStream copy = new();

@@ -18,11 +18,11 @@ public static class RoomCaptureExtractor
         NativeStageInventory inventory=NativeStageExtractor.Extract(image);
         // Only a source SHA-1 equal to this value selects the first address of each pair below;
         // every other image gets the second.
-        bool uk=inventory.SourceSha1=="bbbb29b2b4e627e874107faed8445843380b0414";
-        ushort setupAddress=uk?(ushort)0x4fc9:(ushort)0x4fee;
-        ushort render=uk?(ushort)0x6a90:(ushort)0x6aa3;
-        ushort backgroundAddress=uk?(ushort)0x57da:(ushort)0x57ff;
-        ushort tileUpdateAddress=uk?(ushort)0x5d31:(ushort)0x5d54;
+        bool firstCartridge=inventory.SourceSha1=="bbbb29b2b4e627e874107faed8445843380b0414";
+        ushort setupAddress=firstCartridge?(ushort)0x4fc9:(ushort)0x4fee;
+        ushort render=firstCartridge?(ushort)0x6a90:(ushort)0x6aa3;
+        ushort backgroundAddress=firstCartridge?(ushort)0x57da:(ushort)0x57ff;
+        ushort tileUpdateAddress=firstCartridge?(ushort)0x5d31:(ushort)0x5d54;
         var tileTable=NativeRoomRenderer.ReadTileTable(image);
         var msx=new MiniMsx(image) { CapturePsg=false,CaptureScc=false };msx.Boot(200_000);
         // Runs 901 frames and holds the key only on frames 420 to 479, then releases every key

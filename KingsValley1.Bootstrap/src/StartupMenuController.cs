@@ -97,11 +97,11 @@ public sealed class StartupMenuController
     {
         if (!ReportAvailable) return items;
         // Place the report row above the last row so the exit path stays last.
-        var items2 = items[..^1];
+        var allButLast = items[..^1];
         int i = 0;
-        var result = new MenuItem[items2.Length + 2];
-        items2.AsSpan().CopyTo(result.AsSpan(i));
-        i += items2.Length;
+        var result = new MenuItem[allButLast.Length + 2];
+        allButLast.AsSpan().CopyTo(result.AsSpan(i));
+        i += allButLast.Length;
         result[i++] = new MenuItem("EXTRACTION REPORT", MenuAction.OpenReport);
         result[i++] = items[^1];
         return result;
