@@ -14,7 +14,7 @@ public static class ExpandedAudioExtractor
     {
         using var library = new MsxAudioLibrary("King's Valley expanded disk PSG audio");
         // Complete stays false until every sound below has been captured.
-        library.Manifest.Identity = new() { GameId = "kings-valley-1", Variant = "expanded-disk", RomSha1 = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090", ProfileId = "kv1-disk-native-psg", ProfileVersion = "1", Complete = false };
+        library.Manifest.Identity = new() { GameId = "kings-valley-1", Variant = "expanded-disk", RomSha1 = ExpandedDisk.Sha1, ProfileId = "kv1-disk-native-psg", ProfileVersion = "1", Complete = false };
         library.Manifest.Source = "User disk; isolated original Z80 PSG sequencer at 60 Hz";
         var specs = new Dictionary<int, string>
         {
@@ -95,7 +95,7 @@ public static class ExpandedAudioExtractor
         library.Manifest.Identity.Complete = true;
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output))!);
         library.Save(output);
-        File.WriteAllText(output + ".diagnostics.json", JsonSerializer.Serialize(new { romSha1 = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090", complete = true, diagnostics }, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(output + ".diagnostics.json", JsonSerializer.Serialize(new { romSha1 = ExpandedDisk.Sha1, complete = true, diagnostics }, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>

@@ -90,13 +90,13 @@ public static class ExpandedContentExtractor
         // Hashes every file in Rooms, including the first-room sprite dumps, but not a
         // room-audit.json from an earlier run.
         var roomFiles = Directory.GetFiles(rooms).Where(path => Path.GetFileName(path) != "room-audit.json").Select(path => new { File = Path.GetFileName(path), Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))) }).ToArray();
-        File.WriteAllText(Path.Combine(rooms, "room-audit.json"), JsonSerializer.Serialize(new { SourceSha1 = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090", Passed = failures == 0, Results = results, Files = roomFiles }, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(Path.Combine(rooms, "room-audit.json"), JsonSerializer.Serialize(new { SourceSha1 = ExpandedDisk.Sha1, Passed = failures == 0, Results = results, Files = roomFiles }, new JsonSerializerOptions { WriteIndented = true }));
         string presentation = Path.Combine(output, "Presentation");
         Directory.CreateDirectory(presentation);
         ExtractTitleScreens(disk, presentation);
         ExpandedMapExtractor.Extract(disk, presentation, log);
         ExpandedEndingExtractor.Extract(disk, presentation, log);
-        File.WriteAllText(Path.Combine(output, "expanded-profile.json"), JsonSerializer.Serialize(new { romSha256 = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090", codeBasePage = 8, gameplayVideo = 33894, variant = disk.Program[0x8467], tiles = 34496, cycleFrames = 34284 }));
+        File.WriteAllText(Path.Combine(output, "expanded-profile.json"), JsonSerializer.Serialize(new { romSha256 = ExpandedDisk.Sha1, codeBasePage = 8, gameplayVideo = 33894, variant = disk.Program[0x8467], tiles = 34496, cycleFrames = 34284 }));
         File.WriteAllText(Path.Combine(output, "expanded-stage-inventory.json"), JsonSerializer.Serialize(disk.Stages));
         if (failures != 0) throw new InvalidDataException($"Expanded native room comparisons failed in {failures} rooms.");
 

@@ -144,7 +144,7 @@ public static class ExpandedEndingExtractor
         reconstructed.Save(output);
         File.WriteAllText(Path.Combine(output, "ending-audit.json"), JsonSerializer.Serialize(new
         {
-            SourceSha1 = "906f91a8e86dfaf2d2321c27b5b5565b4a67c090",
+            SourceSha1 = ExpandedDisk.Sha1,
             Passed = true,
             calls = frames.Count,
             substates = observed, substateOffsets = observed.Select(s => subStates.IndexOf(s)).ToArray(),

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using KingsValley1.Extraction.Disks;
 using Garmetix.MsxAudio.Mixing;
 using Garmetix.MsxAudio.Songs;
 using Garmetix.MsxGraphics.Formats;
@@ -26,7 +27,7 @@ public static class ExtractionReportBuilder {
         ArgumentNullException.ThrowIfNull(attempt);
         // The disk variant is chosen only when the source SHA-1 equals this one value; any other
         // hash is reported as the cartridge.
-        var disk = attempt.SourceSha1 == "906f91a8e86dfaf2d2321c27b5b5565b4a67c090";
+        var disk = attempt.SourceSha1 == ExpandedDisk.Sha1;
         var report = new ExtractionReportDocument {
             GameTitle = "King's Valley",
             Variant = disk ? DiskVariant : CartridgeVariant,

@@ -34,7 +34,7 @@ public sealed class FirstRunCache
         // FileShare.None on the lock file serializes Prepare across processes. A second caller
         // gets an IOException rather than waiting.
         Directory.CreateDirectory(root);using(new FileStream(Path.Combine(root,".prepare.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
-            string cart=Path.Combine(root,"Cartridges");Directory.CreateDirectory(cart);string cachedPrimary=Path.Combine(cart,sha1+(sha1=="906f91a8e86dfaf2d2321c27b5b5565b4a67c090"?".dsk":".rom"));if(!File.Exists(cachedPrimary)||Hash(File.ReadAllBytes(cachedPrimary))!=sha1)AtomicWrite(cachedPrimary,rom);
+            string cart=Path.Combine(root,"Cartridges");Directory.CreateDirectory(cart);string cachedPrimary=Path.Combine(cart,sha1+(sha1==ExpandedDisk.Sha1?".dsk":".rom"));if(!File.Exists(cachedPrimary)||Hash(File.ReadAllBytes(cachedPrimary))!=sha1)AtomicWrite(cachedPrimary,rom);
             string gameRoot=Path.Combine(root,"Graphics",sha1);string generations=Path.Combine(gameRoot,"generations");Directory.CreateDirectory(generations);string pointer=Path.Combine(gameRoot,"current.json");var current=ReadPointer(pointer);
             // Only these exception types fall through to a rebuild. Any other failure from
             // validate propagates.
@@ -65,7 +65,7 @@ public sealed class FirstRunCache
     public byte[]? LoadCachedBytes(string sha1)
     {
         if(!SafeSha1(sha1))return null;
-        string path=Path.Combine(root,"Cartridges",sha1+(sha1=="906f91a8e86dfaf2d2321c27b5b5565b4a67c090"?".dsk":".rom"));
+        string path=Path.Combine(root,"Cartridges",sha1+(sha1==ExpandedDisk.Sha1?".dsk":".rom"));
         // A cached file is returned only if it still hashes to its name and is still identified as
         // supported.
         try{if(!File.Exists(path))return null;byte[] bytes=File.ReadAllBytes(path);return Hash(bytes)==sha1&&identify(bytes)==sha1?bytes:null;}

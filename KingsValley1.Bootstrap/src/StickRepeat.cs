@@ -24,20 +24,20 @@ public sealed class StickRepeat
     int _frames;
 
     public int Pressed{get;private set;}
-    public bool Up=>(Pressed&1)!=0;
-    public bool Down=>(Pressed&2)!=0;
-    public bool Left=>(Pressed&4)!=0;
-    public bool Right=>(Pressed&8)!=0;
+    public bool Up=>(Pressed&PadDirection.Up)!=0;
+    public bool Down=>(Pressed&PadDirection.Down)!=0;
+    public bool Left=>(Pressed&PadDirection.Left)!=0;
+    public bool Right=>(Pressed&PadDirection.Right)!=0;
 
     /// <summary>Reduce the raw stick vector to one exact direction by the dead zone and the
     /// dominant axis (ties take the vertical axis); 0 when in the dead zone.</summary>
     public static int MenuDirection(float stickX,float stickY)
     {
-        // 0.25 is MenuDeadZone squared. A length of exactly 0.5 counts as outside the dead zone.
-        if(stickX*stickX+stickY*stickY<0.25f)return 0;
+        // A length of exactly MenuDeadZone counts as outside the dead zone.
+        if(stickX*stickX+stickY*stickY<MenuDeadZone*MenuDeadZone)return 0;
         // Positive Y maps to bit 1 (Up). A tie such as (0.4, -0.4) takes the vertical axis and
         // gives Down (2).
-        return MathF.Abs(stickY)>=MathF.Abs(stickX)?(stickY>0?1:2):(stickX>0?8:4);
+        return MathF.Abs(stickY)>=MathF.Abs(stickX)?(stickY>0?PadDirection.Up:PadDirection.Down):(stickX>0?PadDirection.Right:PadDirection.Left);
     }
 
     public void Step(int direction)
