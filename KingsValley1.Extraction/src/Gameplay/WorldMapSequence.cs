@@ -136,7 +136,7 @@ public sealed record WorldMapProfile(
         // start 12 bytes later. The tick routine is the timer pattern's address, as the setup
         // address is for cartridges.
         return new(
-            "906f91a8e86dfaf2d2321c27b5b5565b4a67c090",
+            ExpandedDisk.Sha1,
             Enumerable.Range(0, 60).Select(i =>
                 new MapPoint(image[0xc35d + i * 2], image[0xc35d + i * 2 + 1])).ToArray(),
             image.AsSpan(0xc355, 8).ToArray(),

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using KingsValley1.Extraction.Disks;
 
 namespace KingsValley1.Extraction.Presentation;
 
@@ -41,7 +42,7 @@ public sealed record WorldMapPresentation(WorldMapPage[] Pages, int GoalMusicGat
 
         // This one image has four map pages in world-map-page-01 to -04 files; every other image
         // uses one page whose hashes sit on the root.
-        if(sourceSha1=="906f91a8e86dfaf2d2321c27b5b5565b4a67c090")
+        if(sourceSha1==ExpandedDisk.Sha1)
         {
             var entries=root.GetProperty("Pages").EnumerateArray().ToArray();
             if(entries.Length!=4) throw new InvalidDataException("Expanded world-map capture must contain four map pages.");
