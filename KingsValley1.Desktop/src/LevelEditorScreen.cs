@@ -2120,8 +2120,8 @@ internal sealed class LevelEditorScreen : IDisposable
 
         float toScreen = (float)_screen.Width / LogicalWidth;
         // Each axis is scaled on its own, because the integer-rounded screen size can give width
-        // and height slightly different ratios. 300 is LogicalHeight.
-        float aspect = (float)_screen.Height / 300f;
+        // and height slightly different ratios.
+        float aspect = (float)_screen.Height / LogicalHeight;
         batch.Begin(SpriteSortMode.Deferred, BlendState.Opaque, SamplerState.PointClamp);
         foreach (var (room, box) in _sharpRooms)
         {
@@ -2295,7 +2295,7 @@ internal sealed class LevelEditorScreen : IDisposable
         }
 
         float toScreen = (float)_screen.Width / LogicalWidth;
-        float aspect = (float)_screen.Height / 300f;
+        float aspect = (float)_screen.Height / LogicalHeight;
         batch.Begin(SpriteSortMode.Deferred, BlendState.Opaque, SamplerState.PointClamp);
         foreach (var (level, logical) in _sharpQueue)
         {

@@ -280,9 +280,9 @@ internal sealed class RoomViewerGame : MonoGameGame
         _font = new PixelFont(GraphicsDevice);
         // The UI picture is always the native 256x192, so menus and help are laid out in native
         // pixels and scaled like the scene.
-        _uiTarget = new RenderTarget2D(GraphicsDevice, ScreenWidth, 192);
+        _uiTarget = new RenderTarget2D(GraphicsDevice, ScreenWidth, ScreenHeight);
         // Holds save-slot screenshots at scale 1, the layout LoadBmpTexture expects back.
-        _shotTarget = new RenderTarget2D(GraphicsDevice, ScreenWidth, 192);
+        _shotTarget = new RenderTarget2D(GraphicsDevice, ScreenWidth, ScreenHeight);
         if (_session != null)
         {
             LoadSessionResources();
@@ -926,7 +926,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                 // pointer at 576 maps to (576 - 64) * 256 / 1024 = 128. The size check avoids
                 // dividing by a zero-sized viewport.
                 var mx = (mouse.X - viewport.X) * ScreenWidth / viewport.Width;
-                var my = (mouse.Y - viewport.Y) * 192 / viewport.Height;
+                var my = (mouse.Y - viewport.Y) * ScreenHeight / viewport.Height;
                 for (var i = 0; i < bounds.Length; i++)
                     if (bounds[i].Contains(mx, my))
                     {
@@ -1234,7 +1234,7 @@ internal sealed class RoomViewerGame : MonoGameGame
                     if (mouseMoved && viewport.Width > 0 && viewport.Height > 0)
                     {
                         var mx = (mouse.X - viewport.X) * ScreenWidth / viewport.Width;
-                        var my = (mouse.Y - viewport.Y) * 192 / viewport.Height;
+                        var my = (mouse.Y - viewport.Y) * ScreenHeight / viewport.Height;
                         if (mx is >= 88 and <= 168 && my is >= 132 and <= 145) _titleSelection = 0;
                         else if (mx is >= 88 and <= 168 && my is >= 148 and <= 161) _titleSelection = 1;
                     }
@@ -1761,7 +1761,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             if (_titlePhase == TitlePhase.Starting && _titleFrames >= MenuStartFrames && _session.TitleStart is null)
             {
                 var wipe = Math.Min(32, _titleFrames - MenuStartFrames);
-                _batch.Draw(_font!.Pixel, new MonoGameRectangle(0, 0, wipe * 8, 192), MonoGameColor.Black);
+                _batch.Draw(_font!.Pixel, new MonoGameRectangle(0, 0, wipe * 8, ScreenHeight), MonoGameColor.Black);
             }
             _batch.End();
         }
@@ -2059,7 +2059,7 @@ internal sealed class RoomViewerGame : MonoGameGame
             var y = actor.Y + ((actor.Frame & 1) - 1);
             var destination = new MonoGameRectangle(viewport.X + ((actor.X & 0xff) * viewport.Scale),
                 viewport.Y + (y * viewport.Scale), 16 * viewport.Scale, 16 * viewport.Scale);
-            _batch.Draw(_poses[(_session.Held, (int)actor.Frame, facing)], destination, MonoGameColor.White);
+            _batch.Draw(_poses[(_session.Held, actor.Frame, facing)], destination, MonoGameColor.White);
         }
         if (_guide < 0 && _lab && _session.RoomActorsVisible)
             foreach (var knife in _session.Knives.Reverse().Where(k => k.SpriteVisible &&
