@@ -24,5 +24,5 @@ public sealed record CustomLevel(
     /// <summary>
     /// Each room is 32 terrain columns wide, so a 96-column grid gives 3 rooms.
     /// </summary>
-    public int Rooms => Terrain.Width / 32;
+    public int Rooms => Terrain.Width / LevelCodec.RoomWidth;
 }

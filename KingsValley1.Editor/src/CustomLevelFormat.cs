@@ -30,7 +30,7 @@ public static class CustomLevelFormat
             Edition = level.Edition == LevelEdition.Cartridge ? "cartridge" : "disk",
             SourceSha1 = level.SourceSha1, TemplatePyramid = level.TemplatePyramid + 1,
             DerivedFrom = level.DerivedFrom, Rooms = level.Rooms,
-            Terrain = Enumerable.Range(0, 22).Select(y => RowHex(level.Terrain, y)).ToArray(),
+            Terrain = Enumerable.Range(0, LevelCodec.RoomHeight).Select(y => RowHex(level.Terrain, y)).ToArray(),
             Doors = level.Doors.OrderBy(d => d.Slot).Select(d => new DoorDto
             { Slot = d.Slot, Room = d.Room, X = d.X, Y = d.Y, Destination = d.Destination, Direction = d.Direction }).ToArray(),
             Objects = level.Objects.Select(o => new ObjectDto
@@ -74,8 +74,8 @@ public static class CustomLevelFormat
         if (dto.Rooms is < 1 or > CustomLevel.MaxRooms) throw new InvalidDataException("A level has one to three rooms.");
         // Each room adds 32 columns and each column is two hex digits, so two rooms need 64
         // columns and rows of 128 characters.
-        var width = dto.Rooms * 32;
-        const int height = 22;
+        var width = dto.Rooms * LevelCodec.RoomWidth;
+        const int height = LevelCodec.RoomHeight;
         var rows = dto.Terrain ?? throw new InvalidDataException("Missing terrain.");
         if (rows.Length != height) throw new InvalidDataException("Terrain must have 22 rows.");
         var terrain = new byte[width * height];

@@ -10,9 +10,9 @@ public static class LevelConverter
     {
         // Only widths of 32, 64 or 96 tiles with exactly 22 rows convert. Tile (x, y) is stored at
         // y * Width + x.
-        if (stage.Width is not (32 or 64 or 96) || stage.Terrain.Length != 22) throw new InvalidDataException("Unsupported native stage dimensions.");
-        var terrain = new byte[stage.Width * 22];
-        for (var y = 0; y < 22; y++)
+        if (stage.Width is not (32 or 64 or 96) || stage.Terrain.Length != LevelCodec.RoomHeight) throw new InvalidDataException("Unsupported native stage dimensions.");
+        var terrain = new byte[stage.Width * LevelCodec.RoomHeight];
+        for (var y = 0; y < LevelCodec.RoomHeight; y++)
             for (var x = 0; x < stage.Width; x++)
             {
                 var v = stage.Terrain[y][x];
@@ -38,7 +38,7 @@ public static class LevelConverter
     public static NativeStage ToNative(CustomLevel level)
     {
         var width = level.Terrain.Width;
-        var terrain = Enumerable.Range(0, 22).Select(y => Enumerable.Range(0, width).Select(x => (int)level.Terrain[x, y]).ToArray()).ToArray();
+        var terrain = Enumerable.Range(0, LevelCodec.RoomHeight).Select(y => Enumerable.Range(0, width).Select(x => (int)level.Terrain[x, y]).ToArray()).ToArray();
         var doors = Enumerable.Range(0, 4).Select(slot =>
         {
             var d = level.Doors.FirstOrDefault(d => d.Slot == slot);

@@ -686,7 +686,7 @@ public sealed class LevelEditor
             .Where(o => o.X <= 248 && o.CellY <= LastEditableRow)];
 
         // Objects inside the pasted area are replaced.
-        var area = new CellArea(cellX, cellY, Math.Min(clip.Width, Columns - cellX), Math.Min(clip.Height, 22 - cellY));
+        var area = new CellArea(cellX, cellY, Math.Min(clip.Width, Columns - cellX), Math.Min(clip.Height, LevelCodec.RoomHeight - cellY));
         // Only objects in the clipped area are replaced. The area's height is capped at 22 -
         // cellY. Example: cellY 20 with a 5-row clip covers rows 20-21.
         IEnumerable<LevelObject> kept = Level.Objects.Where(o => o.Room != Room || !area.Contains(o.CellX, o.CellY));

@@ -48,7 +48,7 @@ public static class LevelValidator
                     $"Door {door.Slot + 1} has an invalid direction.", row, cell, x));
             // A door takes 5 columns and 3 rows, so Left must be 0-27 and Top 1-20. Left 28 fails
             // because 28 + 5 > 32.
-            if (door.Left < 0 || door.Left + 5 > 32
+            if (door.Left < 0 || door.Left + 5 > LevelCodec.RoomWidth
                 || door.Top < 1 || door.Top + 3 > 23)
                 issues.Add(new(IssueSeverity.Error,
                     $"Door {door.Slot + 1} does not fit in its room.", row, cell, x));
@@ -60,13 +60,13 @@ public static class LevelValidator
     {
         // Only rows 0-21 are scanned. Column 70 maps to room 2, cell 6. The scan stops at the
         // first bad tile, so at most one is reported.
-        for (int row = 0; row < 22; row++)
+        for (int row = 0; row < LevelCodec.RoomHeight; row++)
             for (int col = 0; col < level.Terrain.Width; col++)
                 if (!context.DrawableTiles.Contains(level.Terrain[col, row]))
                 {
                     issues.Add(new(IssueSeverity.Error,
                         $"Tile {level.Terrain[col, row]:X2} cannot be drawn by this edition.",
-                        col / 32, col % 32, row));
+                        col / LevelCodec.RoomWidth, col % LevelCodec.RoomWidth, row));
                     return;
                 }
     }

@@ -70,7 +70,7 @@ public static class ObjectTiles
             y--;
             // Also stops at the top row and at either edge of a 32-cell room, with no end tile
             // drawn.
-            if (end || y < 1 || x < 0 || x + 1 >= 32) break;
+            if (end || y < 1 || x < 0 || x + 1 >= LevelCodec.RoomWidth) break;
         }
         return tiles;
     }

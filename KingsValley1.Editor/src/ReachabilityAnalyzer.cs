@@ -98,14 +98,14 @@ public static class ReachabilityAnalyzer
             frames++;
             // A walk ends idle on a new x that is a multiple of 4. Other moves end when the player
             // is idle after at least one frame.
-            if (walking ? player.Status == 0 && player.X != x && player.X % 4 == 0
-                : frames > 1 && player.Status == 0) break;
+            if (walking ? player.Status == PlayerStatus.Idle && player.X != x && player.X % 4 == 0
+                : frames > 1 && player.Status == PlayerStatus.Idle) break;
         }
         while (frames < (walking ? MaxWalkFrames : MaxSettleFrames));
 
         // A move that changed nothing is no move: against a wall a held run
         // stutters in place while the offset accumulator keeps cycling.
-        if (player.X == x && player.Y == y && player.Status == 0) return null;
+        if (player.X == x && player.Y == y && player.Status == PlayerStatus.Idle) return null;
 
         // A motion mode only rises for the frame that changes altitude, so a
         // run that steps onto a ledge and stops the same frame would end with
