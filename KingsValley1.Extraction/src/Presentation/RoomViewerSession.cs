@@ -687,12 +687,11 @@ public sealed class RoomViewerSession
     {
         if (Player is null) return false;
         int column=Player.X&255, room=Player.X/256;
-        // The "direction" value actually holds the target room index, or -1 when no scroll
-        // applies. Facing right at column 244 or beyond targets room+1. Facing left below column 2
-        // targets room-1.
-        int direction=Player.Facing==2&&column>=244?room+1:Player.Facing==1&&column<2?room-1:-1;
+        // The target room is -1 when no scroll applies. Facing right at column 244 or beyond
+        // targets room+1. Facing left below column 2 targets room-1.
+        int targetRoom=Player.Facing==2&&column>=244?room+1:Player.Facing==1&&column<2?room-1:-1;
         // There is no scroll past the first or last room of the stage.
-        if (direction<0||direction>=RoomCount) return false;
+        if (targetRoom<0||targetRoom>=RoomCount) return false;
         _worldTick=_worldTick+1&255;
         // The stored room is the room being left. Position 32 means the view still shows that
         // room.
